@@ -79,9 +79,7 @@ namespace ExtensionsCore
         public static int StartupWithSeriLog(string[] args)
         {
             var logSettings = Configuration.GetSection("Logging").Get<LogSettings>();
-            // The backslash separator assumes Windows paths; elsewhere it becomes part of the
-            // directory name.
-            string logDir = Directory.GetCurrentDirectory() + "\\Logs";
+            string logDir = Path.Combine(Directory.GetCurrentDirectory(), "Logs");
             if (!Directory.Exists(logDir))
             {
                 Directory.CreateDirectory(logDir);

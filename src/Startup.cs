@@ -92,6 +92,7 @@ namespace ExtensionsCore
 
             // Runs once, while services are registered, before any request is handled.
             CleanTempFolder(fileSettings.TemplateFolder);
+            StorageManager.CleanUpTempFolderEvery5(fileSettings.TemplateFolder);
 
             services.Configure<SmsSettings>(Configuration.GetSection("SmsSettings"));
             services.AddSingleton<SmsSettings>();

@@ -44,7 +44,7 @@ namespace ExtensionsCore
         /// Writes the fetched bytes into TempFolder under destinationFile, overwriting any existing
         /// file there.
         /// </summary>
-        public async Task<bool> GetReport(ReportInfo info, string destinationFile, CancellationToken cancellationToken)
+        public async Task<bool> GetReport(ReportInfo info, string destinationFile, CancellationToken cancellationToken = default)
         {
             string filePath = System.IO.Path.Combine(TempFolder, destinationFile);
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using ExtensionsCore.Settings;
-using LWP.Business.Settings;
+using ALDANIX.Business.Settings;
 
 namespace ExtensionsCore
 {
@@ -11,7 +11,7 @@ namespace ExtensionsCore
     /// </summary>
     internal class StorageSetup
     {
-        public LWP.Business.Settings.ReportingSettings ReportingConfigSettings { get; set; }
+        public ALDANIX.Business.Settings.ReportingSettings ReportingConfigSettings { get; set; }
         public FileSettings CreationSettings { get; set; }
         public SlackService Log { get; set; }
 

@@ -16,7 +16,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net.Mime;
-using Extensions.Helpers;
 using JObject = Newtonsoft.Json.Linq.JObject;
 using ExtensionsCore.Request;
 using System.Runtime.InteropServices.ComTypes;
@@ -50,7 +49,7 @@ namespace ExtensionsCore.Controllers
         public IActionResult GetPdfNow()
         {
             ProcessTex2PdfV2("sample");
-            var fs = new FileStream(FileSettingsFull.TemplateFolder + "\\sample.pdf", FileMode.Open);
+            var fs = new FileStream(Path.Combine(FileSettingsFull.TemplateFolder, "sample.pdf"), FileMode.Open);
             return new FileStreamResult(fs, "application/pdf")
             {
                 FileDownloadName = "sample.pdf"

@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;
 using System.Net.Mail;
-using LWP.Business.Request;
+using ALDANIX.Business.Request;
 using ExtensionsCore.Settings;
 using ExtensionsCore.Services;
 

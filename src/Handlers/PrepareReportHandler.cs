@@ -4,9 +4,8 @@ using MediatR;
 using Microsoft.Extensions.Options;
 using System.Threading;
 using System.Threading.Tasks;
-using LWP.Business;
-using LWP.Business.Entity;
-using static LWP.Business.Entity.ModelBase;
+using ALDANIX.Business;
+using ALDANIX.Business.Entity;
 
 namespace ExtensionsCore.Handlers
 {

@@ -511,7 +511,7 @@ namespace ExtensionsCore.Handlers
             addNumbersDoc.Version = inputDocument.Version;
             foreach (PdfSharpCore.Pdf.PdfPage item in inputDocument.Pages)
             {
-                addNumbersDoc.AddPage(item, PdfSharpCore.Pdf.AnnotationCopyingType.DuplicateReferencedAnnotations);
+                addNumbersDoc.AddPage(item, PdfSharpCore.Pdf.AnnotationCopyingType.DeepCopy);
             }
             inputDocument.Close();
 

@@ -1,6 +1,3 @@
-using ALDANIX.Business.Interfaces;
-using ALDANIX.Business.Models.Mobile;
-using ALDANIX.Business.Models.Reports;
 using ALDANIX.Business.Request;
 using MediatR;
 

@@ -1,6 +1,4 @@
 using ExtensionsCore.Request;
-using ALDANIX.Business.EventArgs;
-using ALDANIX.Business.Models;
 using Newtonsoft.Json;
 using Polly;
 using System;
@@ -11,7 +9,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Converters;
 using ALDANIX.Business;
-using ALDANIX.Business.Models.Mobile;
 
 namespace ExtensionsCore.Services
 {

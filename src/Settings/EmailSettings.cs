@@ -1,4 +1,4 @@
-using ALDANIX.Business.Encryption;
+using ExtensionsCore.Encryption;
 using System;
 using System.Linq;
 
