@@ -8,7 +8,9 @@ mkdir -p "$data/s3" "$data/azure"
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 python3 -W ignore -m smtpd -n -c DebuggingServer 127.0.0.1:2525 &
 python3 "$here/stubs/slack_webhook.py" 5055 &
-"$here/stubs/node_modules/.bin/s3rver" -d "$data/s3" -a 127.0.0.1 -p 4568 --configure-bucket reports --silent &
+node "$here/stubs/s3.js" "$data/s3" 4568 &
 "$here/stubs/node_modules/.bin/azurite-blob" --blobHost 127.0.0.1 --blobPort 10000 -l "$data/azure" --skipApiVersionCheck --silent &
 cd "$here/src"
-AWS_ENDPOINT_URL_S3=http://127.0.0.1:4568 dotnet run --urls http://127.0.0.1:5000
+# The report handlers hand full template-folder paths to LaTeX, so the folder is given absolute.
+FileSettings__TemplateFolder="$here/src/Templates" AWS_ENDPOINT_URL_S3=http://127.0.0.1:4568 \
+    dotnet run --urls http://127.0.0.1:5000

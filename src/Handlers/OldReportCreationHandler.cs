@@ -211,7 +211,7 @@ namespace ExtensionsCore.Handlers
             var result = string.Empty;
             foreach (var (key, value) in item)
             {
-                result += $@"{key} : <\#{value}>{Environment.NewLine}{Environment.NewLine}";
+                result += $@"{key} : <\#{key}>{Environment.NewLine}{Environment.NewLine}";
             }
 
             return rtn.Replace(@"<\#DATA>", result, StringComparison.InvariantCultureIgnoreCase);

@@ -61,7 +61,7 @@ namespace ExtensionsCore.Handlers
                     foreach (var item in (List<object>)request.DataObjects)
                     {
                         var results = Utilities.FlattenJson(item);
-                        var fileName = $"{fileNameBase}.pdf";
+                        var fileName = $"{fileNameBase}.{files.Count}.pdf";
                         string? templateCreationResults = await GenerateReport(results, templateName, fileName, cancellationToken);
                         if (!IsNullOrEmpty(templateCreationResults))
                         {
@@ -88,7 +88,7 @@ namespace ExtensionsCore.Handlers
                 
                 byte[] reportGeneratedBytes = await File.ReadAllBytesAsync(destinationFileName, cancellationToken);
 
-                return string.Empty;
+                return Convert.ToBase64String(reportGeneratedBytes);
             }
             catch (OperationCanceledException)
             {
@@ -686,7 +686,7 @@ namespace ExtensionsCore.Handlers
             string templateEngry = String.Empty;
             foreach (var record in item)
             {
-                templateEngry += $@"{record.Key} : <\#{record.Value}>{Environment.NewLine}{Environment.NewLine}";
+                templateEngry += $@"{record.Key} : <\#DataObject.{record.Key}>{Environment.NewLine}{Environment.NewLine}";
             }
 
             return texTemplate.Replace(@"<\#DATA>", templateEngry, StringComparison.InvariantCultureIgnoreCase);

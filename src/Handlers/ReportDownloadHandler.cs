@@ -130,7 +130,7 @@ namespace ExtensionsCore.Handlers
                 }
                 else
                 {
-                    resultFile = fileNames[0];
+                    File.Copy(Path.Combine(TempFolder, fileNames[0]), Path.Combine(TempFolder, resultFile));
                 }
 
                 if (resultFile == null) return string.Empty;
