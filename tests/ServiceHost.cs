@@ -42,6 +42,24 @@ namespace ExtensionsCore.Tests
             return Client.PostAsync(url, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json"));
         }
 
+        public void WriteTemplate(string name, string text)
+        {
+            File.WriteAllText(Path.Combine(TemplateFolder, name), text);
+        }
+
+        /// <summary>The text of a PDF, by poppler's pdftotext in layout mode.</summary>
+        public static string PdfText(byte[] pdf)
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllBytes(file, pdf);
+            var start = new System.Diagnostics.ProcessStartInfo("pdftotext", $"-layout \"{file}\" -") { RedirectStandardOutput = true };
+            using var process = System.Diagnostics.Process.Start(start);
+            var text = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            File.Delete(file);
+            return text;
+        }
+
         public void Dispose()
         {
             Client.Dispose();
