@@ -129,7 +129,7 @@ namespace ExtensionsCore
         }
 
         IAmazonS3 AWS { get => Common.AWS; }
-        string BucketName { get; set; }
+        static string BucketName { get; set; }
 
         /// <summary>
         /// Any failure, or a missing object, falls back to the local copy, because uploads that

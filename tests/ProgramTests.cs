@@ -26,10 +26,7 @@ namespace ExtensionsCore.Tests
             settings["Logging"]["LogLevel"]["Default"] = defaultLevel;
             settings["FileSettings"]["TemplateFolder"] = templates;
             File.WriteAllText(Path.Combine(Root, "appsettings.json"), settings.ToString());
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            BaseUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-            listener.Stop();
+            BaseUrl = $"http://127.0.0.1:{ServiceHost.FreePort()}/";
             var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Root, RedirectStandardOutput = true, RedirectStandardError = true };
             start.ArgumentList.Add(typeof(Startup).Assembly.Location);
             start.ArgumentList.Add("--urls");
@@ -97,6 +94,26 @@ namespace ExtensionsCore.Tests
             Assert.Equal(png.Take(4), (await connector.PostAsync<List<byte>>("api/qrcode", "hello")).Take(4));
             Assert.Equal("", await connector.PutAsync("api/values/5", "text"));
             Assert.Equal("", await connector.DeleteAsync("api/values/5"));
+        }
+
+        [Fact]
+        public async Task SafeConnectorSendsTheSessionCookie()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var head = Task.Run(async () =>
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                var buffer = new byte[4096];
+                var read = await client.GetStream().ReadAsync(buffer);
+                await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok"));
+                return Encoding.ASCII.GetString(buffer, 0, read);
+            });
+            using var connector = new SafeConnector("session|abc123", $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+
+            Assert.Equal("ok", await connector.GetAsync("anything"));
+            Assert.Contains("Cookie: session=abc123", await head);
+            listener.Stop();
         }
 
         [Fact]

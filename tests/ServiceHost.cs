@@ -39,7 +39,16 @@ namespace ExtensionsCore.Tests
 
         public Task<HttpResponseMessage> PostJson(string url, object body)
         {
-            return Client.PostAsync(url, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json"));
+            return Client.PostAsync(url, new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public void WriteTemplate(string name, string text)

@@ -30,5 +30,19 @@ namespace ExtensionsCore.Tests
             Assert.Equal("False", await Check("ann@example.com", ((int.Parse(code) + 1) % 100000000).ToString()));
             Assert.Equal("False", await Check("ann@example.com", "not-a-number"));
         }
+
+        [Fact]
+        public async Task TemplateIsChosenAndFilledOrTheParametersAreListed()
+        {
+            using var smtp = new SmtpSink();
+            using var host = new ServiceHost(s => s["EmailSettings"]["SMTPPort"] = smtp.Port.ToString());
+            host.WriteTemplate("short.html", @"<p>Code <\#challengekey>, <\#TIMEOUT> min</p>");
+
+            await host.PostJson("api/twofactor", new { emailTo = "ann@example.com", template = "short.html" });
+            await host.PostJson("api/twofactor", new { emailTo = "ann@example.com", template = "absent.html" });
+
+            Assert.Matches(@"<p>Code \d+, 30 min</p>", smtp.Mails[0]);
+            Assert.Matches(@"<html><body>CHALLENGEKEY: \d+<br/>TIMEOUT: 30</body></html>", smtp.Mails[1]);
+        }
     }
 }
