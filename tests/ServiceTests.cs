@@ -5,6 +5,11 @@ using Xunit;
 
 namespace ExtensionsCore.Tests
 {
+    [CollectionDefinition("Alone", DisableParallelization = true)]
+    public class AloneCollection
+    {
+    }
+
     public class ServiceTests
     {
         private static string DecodeQr(byte[] png, out int width)
@@ -59,6 +64,12 @@ namespace ExtensionsCore.Tests
             Assert.Contains(payloads, p => p.Contains("Cound NOT find an alternative to \\\"absent.tex\\\""));
         }
 
+    }
+
+    /// <summary>The timer's folder is static, so no other service host may start meanwhile.</summary>
+    [Collection("Alone")]
+    public class CleanupTests
+    {
         [Fact]
         public void TempFolderIsCleanedAtStartAndOldFilesByTheTimer()
         {

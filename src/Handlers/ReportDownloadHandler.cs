@@ -140,8 +140,8 @@ namespace ExtensionsCore.Handlers
 
                 // The "!" in the temporary name separates the two URL segments. For example, base
                 // "abc" with three reports gives "abc!3_Reports", which becomes docId "abc" and
-                // subFolder "3_Reports". A single report "Invoice.pdf" gives "abc!Invoice", which
-                // becomes "abc" and "Invoice".
+                // subFolder "3_Reports". A single report is copied to "abc!1_Reports" the same way,
+                // since the downloaded file itself is deleted below.
                 var tmp = resultFile.Split("!");
 
                 var docId = tmp[0];
