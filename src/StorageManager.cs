@@ -506,7 +506,8 @@ Stack: ReportRepository.AWSUploadReportAsync", "");
             // Only files whose names start with '_' are considered, and each is deleted once its
             // last write is more than 15 minutes old.
             var pdfFiles = System.IO.Directory.EnumerateFiles(tempFolderToClean, @"_*.*");
-            var encrypted = System.IO.Directory.EnumerateFiles(Path.Combine(tempFolderToClean, "pdf") ?? "");
+            var pdfFolder = Path.Combine(tempFolderToClean, "pdf");
+            var encrypted = Directory.Exists(pdfFolder) ? System.IO.Directory.EnumerateFiles(pdfFolder) : Enumerable.Empty<string>();
 
             foreach (var item in pdfFiles)
             {

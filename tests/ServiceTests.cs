@@ -87,6 +87,7 @@ namespace ExtensionsCore.Tests
             File.WriteAllText(Path.Combine(folder, "_old.tex"), "");
             File.SetLastWriteTime(Path.Combine(folder, "_old.tex"), DateTime.Now.AddMinutes(-16));
             File.WriteAllText(Path.Combine(folder, "_new.tex"), "");
+            Directory.Delete(Path.Combine(folder, "pdf"));
             typeof(StorageManager).GetMethod("CleanUpTempFolder", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { null });
 
             Assert.False(File.Exists(Path.Combine(folder, "_old.tex")));
