@@ -25,11 +25,11 @@ namespace ExtensionsCore
 
         /// <summary>
         /// Returns 0 when the host stops normally and 1 when building or running it throws; Main
-        /// discards this, so the process exit code does not reflect it.
+        /// returns it as the process exit code.
         /// </summary>
-        public static void Main(string[] args)
+        public static int Main(string[] args)
         {
-            StartupWithSeriLog(args);
+            return StartupWithSeriLog(args);
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.Mvc.ApiExplorer;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Microsoft.Net.Http.Headers;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;
@@ -73,9 +74,9 @@ namespace ExtensionsCore
             services.AddOptions();
 
             services.Configure<PdfSettings>(Configuration.GetSection("PdfSettings"));
-            // This registers a new PdfSettings instance, separate from the bound IOptions value,
-            // so it does not receive the section values; SmsSettings below works the same way.
-            services.AddSingleton<PdfSettings>();
+            // PdfSettings itself is the bound IOptions value, with the section's values; SmsSettings
+            // below works the same way.
+            services.AddSingleton(provider => provider.GetRequiredService<IOptions<PdfSettings>>().Value);
 
             var emailConfig = Configuration.GetSection("EmailSettings");
             services.Configure<EmailSettings>(emailConfig);
@@ -95,7 +96,7 @@ namespace ExtensionsCore
             StorageManager.CleanUpTempFolderEvery5(fileSettings.TemplateFolder);
 
             services.Configure<SmsSettings>(Configuration.GetSection("SmsSettings"));
-            services.AddSingleton<SmsSettings>();
+            services.AddSingleton(provider => provider.GetRequiredService<IOptions<SmsSettings>>().Value);
 
 
             var slackSettings = Configuration.GetSection("SlackSettings").Get<SlackSettings>();

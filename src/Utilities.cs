@@ -68,11 +68,10 @@ namespace ExtensionsCore
         {
             get
             {
-                string absPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
+                string absPath = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 
                 // to get rid of file:/// path for Linux. also done for Kestral compatibility
                 var appPath = absPath;
-            // Removes the "file:\" left when GetDirectoryName is applied to a CodeBase URI.
             if (appPath.StartsWith(@"file:\"))
             {
                 appPath = appPath.Substring(6);

@@ -21,8 +21,20 @@ VIP customer
 <hideNotSection>kids;Kids;yes
 Has kids
 <hideNotSection>kids
+<hideNotEmptySection>noted;Kids;
+Kids noted
+<hideNotEmptySection>noted
+<patientsInfos>Info;info
+Info: <info>
+</patientsInfos>
+Pets: <\#DataObject.Pets>
+
+<inlineList>DataObject.Pets|No pets.|.
+
 End.
 \end{document}
+<hideSection>tail;Vip;true
+A hidden section may run to the end.
 ";
         private readonly ServiceHost _host = new ServiceHost();
 
@@ -43,7 +55,7 @@ End.
         private static string Flat(string text) => Regex.Replace(text, @"\s+", " ");
 
         private static object Person(string name, string vip, string kids, params string[] pets) =>
-            new { Name = name, City = "Oslo", Vip = vip, Kids = kids, Pets = pets };
+            new { Name = name, City = "Oslo", Vip = vip, Kids = kids, Info = "50% done", Pets = pets };
 
         private static int Pages(byte[] pdf) => PdfSharpCore.Pdf.IO.PdfReader.Open(new MemoryStream(pdf), PdfSharpCore.Pdf.IO.PdfDocumentOpenMode.Import).PageCount;
 
@@ -57,6 +69,10 @@ End.
             Assert.Contains("VIP customer", ann);
             Assert.Contains("Has kids", ann);
             Assert.Matches("cat.*dog", ann);
+            Assert.DoesNotContain("Kids noted", ann);
+            Assert.Contains("Info: 50% done", ann);
+            Assert.Contains("Pets: cat, dog", ann);
+            Assert.Contains("cat, dog. End.", ann);
             Assert.Contains("Name: Bo from Oslo", bo);
             Assert.DoesNotContain("VIP customer", bo);
             Assert.DoesNotContain("Has kids", bo);
@@ -65,12 +81,62 @@ End.
         }
 
         [Fact]
+        public async Task EachSampleTestTakesItsOwnLocationTemplate()
+        {
+            _host.WriteTemplate("samples.tex", @"\documentclass{article}
+\begin{document}
+<listTemplated>DataObject.SampleTests
+<T>default
+Test <\#Name>: <SampleLocation>
+</T>
+<T>TestType;PCR;onePoint
+PCR <\#Name>: <SampleLocation>
+</T>
+<T>severalPoints
+point <pointNumber> at <\#Site>
+</T>
+<T>onePoint
+types <\#SampleTypes>
+</T>
+<T>sampleLocation
+#Main.
+</T>
+</listTemplated>
+\end{document}
+");
+            var locations = new[] { 10, 50 }.Select(x => new { Point = new { X = x, Y = 20, Width = 100, Height = 100 }, Details = new { Site = "arm " + x } });
+            var tests = new object[] { new { Name = "Flu", TestType = "PCR", SampleTypes = new[] { "swab", "saliva" }, SampleLocation = locations }, new { Name = "CBC", TestType = "Blood", SampleLocation = locations } };
+
+            var text = Flat(ServiceHost.PdfText(await Post("api/pdf", new { template = "samples", dataObject = new { SampleTests = tests } })));
+
+            Assert.Contains("PCR Flu: types swab, saliva . Test CBC: point 1 at arm 10 point 2 at arm 50 .", text);
+        }
+
+        [Fact]
         public async Task MissingTemplateListsTheData()
         {
-            var text = Flat(ServiceHost.PdfText(await Post("api/pdf", new { template = "nosuch", dataObject = new { Name = "Bo Ek", City = "Rome" } })));
+            var data = new Dictionary<string, string> { ["Name"] = "Bo Ek", ["City"] = "Rome", ["Rate%"] = "5" };
+            var text = Flat(ServiceHost.PdfText(await Post("api/pdf", new { template = "nosuch", dataObject = data })));
+            var unnamed = Flat(ServiceHost.PdfText(await Post("api/pdf", new { dataObject = data })));
+            var merged = Flat(ServiceHost.PdfText(await Post("api/pdf/downloadold", new { template = "nosuch", dataObjects = new[] { new { dataObject = data } } })));
 
             Assert.Contains("DataObject.Name : Bo Ek", text);
             Assert.Contains("DataObject.City : Rome", text);
+            Assert.Contains("DataObject.Rate% : 5", text);
+            Assert.Contains("DataObject.Rate% : 5", unnamed);
+            Assert.Contains("DataObject.Rate% : 5", merged);
+        }
+
+        [Fact]
+        public async Task FailedReportLeavesTheTemplateFolder()
+        {
+            _host.WriteTemplate("broken.tex", "\\documentclass{article}\n\\begin{document}\n\\input{nopart}\n\\end{document}\n");
+
+            var response = await _host.PostJson("api/pdf", new { template = "broken", dataObject = new { Name = "Ann" } });
+            await Task.Delay(1000);
+
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.True(File.Exists(Path.Combine(_host.TemplateFolder, ".gitignore")));
         }
 
         [Theory]
@@ -78,9 +144,9 @@ End.
         [InlineData("api/pdf/downloadold")]
         public async Task DataObjectsAndBase64PdfsAreMergedInOrder(string url)
         {
-            var merged = await Post(url, new { template = "person", dataObjects = new[] { "Ann", "Bo", "Cy" }.Select(n => new { dataObject = Person(n, "true", "no") }) });
+            var merged = await Post(url, new { template = "person", dataObjects = new[] { Person("Ann", "true", "no"), Person("Bo", "true", "no", "fish"), Person("Cy", "true", "no") }.Select(p => new { dataObject = p }) });
             Assert.Equal(3, Pages(merged));
-            Assert.Matches("Name: Ann.*Name: Bo.*Name: Cy", Flat(ServiceHost.PdfText(merged)));
+            Assert.Matches(@"Name: Ann.*No pets\..*Name: Bo.*Pets: fish.*fish\..*Name: Cy.*No pets\.", Flat(ServiceHost.PdfText(merged)));
 
             var sample = await _host.Client.GetByteArrayAsync("api/pdf/download");
             var twice = await Post(url, new { dataObjects = new[] { Convert.ToBase64String(merged), Convert.ToBase64String(sample) } });
@@ -111,6 +177,10 @@ End.
             Assert.Equal("inline", inline.Content.Headers.ContentDisposition.DispositionType);
             Assert.Equal(sample, await inline.Content.ReadAsByteArrayAsync());
             Assert.Equal(HttpStatusCode.NoContent, (await _host.Client.GetAsync("api/pdf/download/_doc/none")).StatusCode);
+
+            File.WriteAllBytes(Path.Combine(_host.TemplateFolder, "..!out.pdf"), sample);
+            Assert.Equal(HttpStatusCode.NoContent, (await _host.Client.GetAsync("api/pdf/download/..!out")).StatusCode);
+            Assert.True(File.Exists(Path.Combine(_host.TemplateFolder, "..!out.pdf")));
         }
 
         private static object Grid(string zone) => new

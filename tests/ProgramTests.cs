@@ -76,6 +76,11 @@ namespace ExtensionsCore.Tests
             }
             using (var program = new StartedProgram("Warning"))
             {
+                // A request that fails is logged with its exception.
+                await new HttpClient().PostAsync(program.BaseUrl + "api/pdf/AppendCsv", new StringContent("{\"fileGuid\": \"not-a-guid\"}", Encoding.UTF8, "application/json"));
+                for (var i = 0; i < 50 && !program.LogFile().Contains("FormatException"); i++) Thread.Sleep(100);
+                Assert.Contains("[ERR] Unhandled error in POST /api/pdf/AppendCsv", program.LogFile());
+                Assert.Contains("FormatException", program.LogFile());
                 Assert.DoesNotContain("[INF]", program.LogFile());
                 Assert.DoesNotContain("INF]", program.Console);
             }

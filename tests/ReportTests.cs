@@ -12,7 +12,8 @@ namespace ExtensionsCore.Tests
 
         public ReportTests()
         {
-            _host.WriteTemplate("order.tex", "\\documentclass{article}\n\\begin{document}\nOrder <\\#DataObject.KeyToUpper> for <\\#DataObject.Patient>.\n\\end{document}\n");
+            // A hidden section may run to the end of the template.
+            _host.WriteTemplate("order.tex", "\\documentclass{article}\n\\begin{document}\nOrder <\\#DataObject.KeyToUpper> for <\\#DataObject.Patient>.\n\n<inlineList>DataObject.Tests|No tests.|.\n\nTubes: <\\#DataObject.Tubes>\n\\end{document}\n<hideSection>tail;KeyToUpper;ORD1\n");
         }
 
         public void Dispose() => _host.Dispose();
@@ -25,8 +26,8 @@ namespace ExtensionsCore.Tests
             var response = await _host.PostJson("api/report", new
             {
                 template = "order", clientCode = "C1", keys = Keys, settings = Settings,
-                info = new { name = key + ".pdf", typeOfReport = "Lab", attachedToKey = key },
-                dataObject = new { KeyToUpper = key, Patient = "Pat " + key },
+                info = new { name = key + " #1 50%.pdf", typeOfReport = "Lab", attachedToKey = key },
+                dataObject = new { KeyToUpper = key, Patient = "Pat " + key, Tubes = new[] { "red" } },
             });
             return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
@@ -61,7 +62,7 @@ namespace ExtensionsCore.Tests
             var several = await (await _host.PostJson("api/report/download", new { clientCode = "C1", keys = Keys, settings = Settings, reports = new[] { one, two, gone } })).Content.ReadAsStringAsync();
 
             Assert.Matches(@"^http://127\.0\.0\.1:5000/api/pdf/download/_[0-9a-f-]+/1_Reports$", single);
-            Assert.Contains("Order ORD1 for Pat ORD1", await FollowText(single));
+            Assert.Contains("Order ORD1 for Pat ORD1. No tests. Tubes: red", await FollowText(single));
             Assert.Matches("Order ORD2.*Order ORD1.*Report not found", await FollowText(several));
         }
 
@@ -81,12 +82,15 @@ namespace ExtensionsCore.Tests
         [Fact]
         public async Task SummaryHasABlockPerRecord()
         {
-            _host.WriteTemplate("summary.tex", "\\documentclass{article}\n\\begin{document}\nSummary\n<SubTemplateStart>\n\nPatient <\\#DataObject.Patient>: <\\#DataObject.Result>\n<SubTemplateEnd>\n\nEnd.\n\\end{document}\n");
+            _host.WriteTemplate("summary.tex", "\\documentclass{article}\n\\begin{document}\nSummary\n<SubTemplateStart>\n\nPatient <\\#DataObject.Patient>: <\\#DataObject.Result>\n<SubTemplateEnd>\n\nEnd.\n\\end{document}\n<SubTemplateStart>\nunclosed\n");
             var records = new[] { ("Ann", "normal"), ("Bo", "high"), ("Cy", "low") }.Select(r => new { key = "S1", Patient = r.Item1, Result = r.Item2 });
 
             var response = await _host.PostJson("api/report/summary", new { template = "summary", clientCode = "C1", dataObjects = records });
 
             Assert.Matches("Summary Patient Ann: normal Patient Bo: high Patient Cy: low End", Flat(await response.Content.ReadAsByteArrayAsync()));
+            // Its files, named after the request's base with a suffix, are removed.
+            for (var i = 0; i < 50 && Directory.GetFiles(_host.TemplateFolder, "_*").Any(); i++) await Task.Delay(100);
+            Assert.Empty(Directory.GetFiles(_host.TemplateFolder, "_*"));
         }
 
         private const string Manifest = @"<Engine>pdflatex.exe
@@ -109,6 +113,7 @@ tube <\#DataObject.Tube>:
 <SubTemplateStart>###Inner3
 sample <\#DataObject.SampleId>
 <SubTemplateEnd>
+<SubTemplateStart>###Unclosed
 ";
 
         [Theory]
@@ -131,10 +136,23 @@ sample <\#DataObject.SampleId>
         }
 
         [Fact]
+        public async Task ManifestOrderResultsHoldOnlyTheirOwnLabels()
+        {
+            _host.WriteTemplate("labels.tex", "\\documentclass{article}\n\\begin{document}\n###Main\n\\end{document}\n<SubTemplateStart>###Main\n###Inner1\n<SubTemplateEnd>\n<SubTemplateStart>###Inner1\n###Inner2\n<SubTemplateEnd>\n"
+                + "<SubTemplateStart>###Inner2\nsample <\\#DataObject.SampleId>: ###Labels; results: ###OrderResultsLabels\n<SubTemplateEnd>\n"
+                + "<SubTemplateStart>###Labels\nlabel <\\#DataObject.Labels.Name>\n<SubTemplateEnd>\n<SubTemplateStart>###OrderResultsLabels\nresult <\\#DataObject.OrderResults.Name>\n<SubTemplateEnd>\n");
+            var record = new { facilityName = "North", TestsString = "CBC", SampleId = "N1", Labels = new[] { new { Name = "L1" } }, OrderResults = new[] { new { Name = "R1" } } };
+
+            var response = await _host.PostJson("api/report/manifest", new { template = "labels", clientCode = "C1", dataObjects = new[] { record }, dataRequest = new { groupBy = new string[0] } });
+
+            Assert.Equal("sample N1: label L1 ; results: result R1 1", Flat(await response.Content.ReadAsByteArrayAsync()).Trim());
+        }
+
+        [Fact]
         public async Task DataObjectsAndBase64PdfsAreMergedIntoTheResult()
         {
-            var merged = await (await _host.PostJson("api/report/merge", new { template = "order", dataObjects = new[] { new { KeyToUpper = "M1", Patient = "Ann" }, new { KeyToUpper = "M2", Patient = "Bo" } } })).Content.ReadAsStringAsync();
-            Assert.Matches("Order M1 for Ann.*Order M2 for Bo", Flat(Convert.FromBase64String(merged)));
+            var merged = await (await _host.PostJson("api/report/merge", new { template = "order", dataObjects = new[] { new { KeyToUpper = "M1", Patient = "Ann", Tests = new[] { "CBC", "50% lipid" }, Tubes = new[] { "red", "blue" } }, new { KeyToUpper = "M2", Patient = "Bo", Tests = new string[0], Tubes = new[] { "green" } } } })).Content.ReadAsStringAsync();
+            Assert.Matches(@"Order M1 for Ann\. CBC, 50% lipid\. Tubes: red, blue .*Order M2 for Bo\. No tests\. Tubes: green", Flat(Convert.FromBase64String(merged)));
 
             var again = await (await _host.PostJson("api/report/merge", new { dataObjects = new[] { merged, merged } })).Content.ReadAsStringAsync();
             Assert.Matches("Order M1.*Order M2.*Order M1.*Order M2", Flat(Convert.FromBase64String(again)));

@@ -30,6 +30,8 @@ namespace ExtensionsCore.Tests
             File.WriteAllText(Path.Combine(Root, "appsettings.json"), settings.ToString());
             Server = new TestServer(new WebHostBuilder().UseContentRoot(Root).UseStartup<Startup>());
             Client = Server.CreateClient();
+            // A request that never ends fails its test instead of holding up the run.
+            Client.Timeout = TimeSpan.FromMinutes(2);
         }
 
         public string Root { get; }

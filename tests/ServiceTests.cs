@@ -30,11 +30,24 @@ namespace ExtensionsCore.Tests
             var small = DecodeQr(await host.Client.GetByteArrayAsync("api/qrcode?value=hello%20world&size=4"), out var smallWidth);
             var large = DecodeQr(await host.Client.GetByteArrayAsync("api/qrcode?value=hello%20world&size=8"), out var largeWidth);
             var posted = DecodeQr(await (await host.PostJson("api/qrcode", "second text")).Content.ReadAsByteArrayAsync(), out _);
+            var huge = DecodeQr(await host.Client.GetByteArrayAsync("api/qrcode?value=hello%20world&size=100000"), out var hugeWidth);
 
             Assert.Equal("hello world", small);
             Assert.Equal("hello world", large);
             Assert.Equal(2 * smallWidth, largeWidth);
             Assert.Equal("second text", posted);
+            Assert.Equal("hello world", huge);
+            Assert.InRange(hugeWidth, 2 * smallWidth, 4000);
+        }
+
+        [Fact]
+        public void SettingsTakenDirectlyHoldTheConfiguredValuesAndTheAppPathIsAFolder()
+        {
+            using var host = new ServiceHost(s => s["SmsSettings"] = new JObject { ["FromNumber"] = "+4712345678" });
+
+            Assert.Equal("/usr/local/bin/pdflatex.exe", host.Server.Services.GetService(typeof(Settings.PdfSettings)) is Settings.PdfSettings pdf ? pdf.LatexCommand : null);
+            Assert.Equal("+4712345678", host.Server.Services.GetService(typeof(Settings.SmsSettings)) is Settings.SmsSettings sms ? sms.FromNumber : null);
+            Assert.True(Directory.Exists(Utilities.AppPath));
         }
 
         [Fact]

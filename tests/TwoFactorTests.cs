@@ -29,6 +29,9 @@ namespace ExtensionsCore.Tests
             Assert.Equal("False", await Check("bob@example.com", code));
             Assert.Equal("False", await Check("ann@example.com", ((int.Parse(code) + 1) % 100000000).ToString()));
             Assert.Equal("False", await Check("ann@example.com", "not-a-number"));
+            // A code computed from the address alone is not accepted.
+            var fromAddress = new ExtensionsCore.Services.TotpAuthenticationService(8, 30).GenerateCode(System.Text.Encoding.ASCII.GetBytes("ann@example.com"));
+            Assert.Equal("False", await Check("ann@example.com", fromAddress.ToString()));
         }
 
         [Fact]
@@ -39,7 +42,7 @@ namespace ExtensionsCore.Tests
             host.WriteTemplate("short.html", @"<p>Code <\#challengekey>, <\#TIMEOUT> min</p>");
 
             await host.PostJson("api/twofactor", new { emailTo = "ann@example.com", template = "short.html" });
-            await host.PostJson("api/twofactor", new { emailTo = "ann@example.com", template = "absent.html" });
+            await host.PostJson("api/twofactor", new { template = "absent.html", emailTo = "ann@example.com" });
 
             Assert.Matches(@"<p>Code \d+, 30 min</p>", smtp.Mails[0]);
             Assert.Matches(@"<html><body>CHALLENGEKEY: \d+<br/>TIMEOUT: 30</body></html>", smtp.Mails[1]);

@@ -66,6 +66,11 @@ namespace ExtensionsCore.Controllers
                 var originalFile = filenameS[1];
                 var fileFolder = filenameS[0];
                 loadFolder = Path.Combine(FileSettingsFull.TemplateFolder, fileFolder);
+                var relativeFolder = Path.GetRelativePath(FileSettingsFull.TemplateFolder, loadFolder);
+                if (relativeFolder == ".." || relativeFolder.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relativeFolder))
+                {
+                    return new NoContentResult();
+                }
                 if (!Directory.Exists(loadFolder))
                 {
                     Directory.CreateDirectory(loadFolder);
@@ -74,7 +79,10 @@ namespace ExtensionsCore.Controllers
             }
             var fPath = Path.Combine(FileSettingsFull.TemplateFolder, filename + ".pdf");
             var fileNewPath = Path.Combine(loadFolder, extractedFile);
-            System.IO.File.Move(fPath, fileNewPath);
+            if (System.IO.File.Exists(fPath))
+            {
+                System.IO.File.Move(fPath, fileNewPath);
+            }
             if (!System.IO.File.Exists(fileNewPath))
             {
                 return new NoContentResult();
@@ -130,7 +138,7 @@ namespace ExtensionsCore.Controllers
                     string allElements = string.Empty;
                     foreach (var key in results.Keys)
                     {
-                        allElements += $"{key} : <\\#{key}>{Environment.NewLine}{Environment.NewLine}";
+                        allElements += $"{NormilizeTexString(key)} : <\\#{key}>{Environment.NewLine}{Environment.NewLine}";
                     }
                     texTemplateFile = texTemplateFile.Replace("<\\#DATA>", allElements, StringComparison.InvariantCultureIgnoreCase);
                 }
@@ -211,7 +219,7 @@ namespace ExtensionsCore.Controllers
                                     resultTex.Add(NormilizeTexString(results[resultKey]));
                                 }
                             }
-                            var val = string.Join(", ", resultTex) + endingPunctuation;
+                            var val = resultTex.Any() ? string.Join(", ", resultTex) + endingPunctuation : defaultDataPattern;
                             texTemplateFile = texTemplateFile.Replace(line, val, StringComparison.InvariantCultureIgnoreCase);
                         }
                     }
@@ -513,7 +521,7 @@ namespace ExtensionsCore.Controllers
                                     if (templateValue == fieldValue || (string.IsNullOrEmpty(templateValue) && string.IsNullOrEmpty(fieldValue)))
                                     {
                                         texTemplateFile = texTemplateFile.Replace(line, "", StringComparison.InvariantCultureIgnoreCase);
-                                        while ((line = reader.ReadLine()) != "<hideSection>" + sectionName)
+                                        while ((line = reader.ReadLine()) != null && line != "<hideSection>" + sectionName)
                                         {
                                         }
                                     }
@@ -550,7 +558,7 @@ namespace ExtensionsCore.Controllers
                                     if (templateValue != fieldValue)
                                     {
                                         texTemplateFile = texTemplateFile.Replace(line, "", StringComparison.InvariantCultureIgnoreCase);
-                                        while ((line = reader.ReadLine()) != "<hideNotSection>" + sectionName)
+                                        while ((line = reader.ReadLine()) != null && line != "<hideNotSection>" + sectionName)
                                         {
                                         }
                                     }
@@ -586,7 +594,7 @@ namespace ExtensionsCore.Controllers
                                     if (templateValue != fieldValue || (!string.IsNullOrEmpty(templateValue) && !string.IsNullOrEmpty(fieldValue)))
                                     {
                                         texTemplateFile = texTemplateFile.Replace(line, "", StringComparison.InvariantCultureIgnoreCase);
-                                        while ((line = reader.ReadLine()) != "<hideNotEmptySection>" + sectionName)
+                                        while ((line = reader.ReadLine()) != null && line != "<hideNotEmptySection>" + sectionName)
                                         {
                                         }
                                     }
@@ -649,6 +657,10 @@ namespace ExtensionsCore.Controllers
                         texTemplateFile = texTemplateFile.Replace("<\\#" + resultKey + ">", newVal, StringComparison.InvariantCultureIgnoreCase);
                     }
                 }
+                if (firstRun)
+                {
+                    texTemplateFile = texTemplateFile.Replace("<\\#" + currentField + ">", "\\bgroup\\obeylines " + currentValue + "\\egroup ", StringComparison.InvariantCultureIgnoreCase);
+                }
                 var fileTemp = Path.Combine(FileSettingsFull.TemplateFolder ?? "", nonRepeatGuid.ToString() ?? "");
                 texTemplateFile = texTemplateFile.Replace("<hideNullOrEmpty>", "", StringComparison.InvariantCultureIgnoreCase);
                 System.IO.File.WriteAllText(fileTemp + ".tex", texTemplateFile);
@@ -672,6 +684,7 @@ namespace ExtensionsCore.Controllers
                 stringError.Add("ERROR as Reported:\n " + ex.ToString() + ";");
                 Slack.PostMessage(string.Join("\n", stringError.ToArray()));
                 fileStream = null;
+                throw;
             }
         }
         private void CombineFiles(List<string> files, out Guid nonRepeatGuid, out FileStream fileStream)
@@ -751,6 +764,7 @@ namespace ExtensionsCore.Controllers
                     FileStream fileStream;
                     var results = Utilities.FlattenJson(dataObject);
                     GenerateReport(results, request.Template, out nonRepeatGuid, out fileStream);
+                    fileStream.Dispose();
                     filesToClean.Add(nonRepeatGuid.ToString() ?? "");
                     Task.Run(() => CleanupDataFolder(nonRepeatGuid.ToString()));
                 }
@@ -1104,7 +1118,7 @@ namespace ExtensionsCore.Controllers
 
         private void ProcessTex2PdfV2(string texTemplateFile)
         {
-            var p = new Process();
+            using var p = new Process();
             p.EnableRaisingEvents = false;
             p.StartInfo.FileName = PdfSetting.LatexCommand;
             p.StartInfo.WorkingDirectory = FileSettingsFull.TemplateFolder;

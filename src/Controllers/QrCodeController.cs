@@ -8,13 +8,15 @@ using System.Web;
 namespace ExtensionsCore.Controllers {
     [Route("api/[controller]")]
     public class QrCodeController : Controller {
+        private const int MaxImageSide = 4000;
+
         [HttpPost]
         public FileContentResult CodeGeneratorPost([FromBody]string value)
         {
-            QRCodeGenerator qrGenerator = new QRCodeGenerator();
-            QRCodeData qrCodeData = qrGenerator.CreateQrCode(value, QRCodeGenerator.ECCLevel.Q);
-            QRCode qrCode = new QRCode(qrCodeData);
-            Bitmap qrCodeImage = qrCode.GetGraphic(20);
+            using QRCodeGenerator qrGenerator = new QRCodeGenerator();
+            using QRCodeData qrCodeData = qrGenerator.CreateQrCode(value, QRCodeGenerator.ECCLevel.Q);
+            using QRCode qrCode = new QRCode(qrCodeData);
+            using Bitmap qrCodeImage = qrCode.GetGraphic(20);
             byte[] qrBytes = ConvertToByteArray(qrCodeImage);
             return File(qrBytes, "image/png");
         }
@@ -22,10 +24,11 @@ namespace ExtensionsCore.Controllers {
         [HttpGet()]
         public FileContentResult CodeGeneratorGet(string value, int size=20)
         {
-            QRCodeGenerator qrGenerator = new QRCodeGenerator();
-            QRCodeData qrCodeData = qrGenerator.CreateQrCode(HttpUtility.UrlDecode(value), QRCodeGenerator.ECCLevel.Q);
-            QRCode qrCode = new QRCode(qrCodeData);
-            Bitmap qrCodeImage = qrCode.GetGraphic(size);
+            using QRCodeGenerator qrGenerator = new QRCodeGenerator();
+            using QRCodeData qrCodeData = qrGenerator.CreateQrCode(HttpUtility.UrlDecode(value), QRCodeGenerator.ECCLevel.Q);
+            using QRCode qrCode = new QRCode(qrCodeData);
+            // The image is kept to MaxImageSide pixels a side.
+            using Bitmap qrCodeImage = qrCode.GetGraphic(Math.Min(size, MaxImageSide / qrCodeData.ModuleMatrix.Count));
             byte[] qrBytes = ConvertToByteArray(qrCodeImage);
             return File(qrBytes, "image/png");
         }

@@ -23,6 +23,9 @@ namespace ExtensionsCore.Controllers
 
         private TotpAuthenticationService _totp = new TotpAuthenticationService(8, 30);
 
+        // The codes' secret: made at start, so a code is known only from its mail.
+        private static readonly byte[] _secret = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+
         private SlackService _slackService;
         private string _emptyHtmlDocument = "<html><body><\\#DATA></body></html>";
 
@@ -58,7 +61,6 @@ namespace ExtensionsCore.Controllers
                     challengeKey = dict[key];
                 } else if (key.ToLower() == "template") {
                     template = dict[key];
-                    break;
                 }
             }
 
@@ -86,7 +88,7 @@ namespace ExtensionsCore.Controllers
 
         private string GetChallenge(string emailTo)
         {
-            return _totp.GenerateCode(System.Text.Encoding.ASCII.GetBytes(emailTo)).ToString();
+            return _totp.GenerateCode(_secret, emailTo).ToString();
         }
 
         private bool ChallengeAccepted(string emailTo, string key)
@@ -96,7 +98,7 @@ namespace ExtensionsCore.Controllers
             if (keyInt < 0) {
                 return false;
             }
-            return _totp.ValidateCode(System.Text.Encoding.ASCII.GetBytes(emailTo), keyInt, (int)Math.Round((double)OTP_EXPIRATION_MINUTES * (double)2, 0));
+            return _totp.ValidateCode(_secret, keyInt, (int)Math.Round((double)OTP_EXPIRATION_MINUTES * (double)2, 0), emailTo);
         }
 
 

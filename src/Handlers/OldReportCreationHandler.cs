@@ -111,6 +111,7 @@ namespace ExtensionsCore.Handlers
             {
                 CleanupDataFolder(fileNameBase);
                 DeleteFiles(files);
+                files.ForEach(f => CleanupDataFolder(f));
                 GC.Collect();
             }
         }
@@ -175,7 +176,7 @@ namespace ExtensionsCore.Handlers
             if (path == null || !File.Exists(path))
             {
                 var oldPath = Directory.EnumerateFiles(FileSettingsFull.TemplateFolder);
-                var subStringTemplateName = oldPath.FirstOrDefault(f =>
+                var subStringTemplateName = string.IsNullOrEmpty(templateName) ? null : oldPath.FirstOrDefault(f =>
                     f.ToUpper().Contains(templateName.ToUpper()));
 
                 if (subStringTemplateName != null)
@@ -211,7 +212,7 @@ namespace ExtensionsCore.Handlers
             var result = string.Empty;
             foreach (var (key, value) in item)
             {
-                result += $@"{key} : <\#{key}>{Environment.NewLine}{Environment.NewLine}";
+                result += $@"{NormilizeTexString(key)} : <\#{key}>{Environment.NewLine}{Environment.NewLine}";
             }
 
             return rtn.Replace(@"<\#DATA>", result, StringComparison.InvariantCultureIgnoreCase);
@@ -355,7 +356,7 @@ namespace ExtensionsCore.Handlers
 
                 // шаблоны строк для вывода данных пациента
                 var lineTemplates = new List<string>();
-                while ((line = reader.ReadLine()) != "</patientsInfos>")
+                while ((line = reader.ReadLine()) != null && line != "</patientsInfos>")
                 {
                     if (!string.IsNullOrWhiteSpace(line))
                         lineTemplates.Add(line);
@@ -370,13 +371,13 @@ namespace ExtensionsCore.Handlers
                         {
                             for (int i = 0; i < objValues.Length; i++)
                             {
-                                result.Append(lineTemplates[i].Replace("<" + field + ">", objValues[i],
+                                result.Append(lineTemplates[i].Replace("<" + field + ">", NormilizeTexString(objValues[i]),
                                     StringComparison.InvariantCultureIgnoreCase) + Environment.NewLine);
                             }
                         }
                         else
                         {
-                            result.Append(lineTemplates[lineTemplates.Count - 1].Replace("<" + field + ">", obj,
+                            result.Append(lineTemplates[lineTemplates.Count - 1].Replace("<" + field + ">", NormilizeTexString(obj),
                                 StringComparison.InvariantCultureIgnoreCase) + Environment.NewLine);
                         }
                     }
@@ -405,7 +406,7 @@ namespace ExtensionsCore.Handlers
                 }
             }
 
-            return string.Join(", ", temp) + end;
+            return temp.Any() ? string.Join(", ", temp) + end : onTrue;
         }
 
         private string DoTestList(string line, Dictionary<string, string> data)
@@ -669,7 +670,7 @@ namespace ExtensionsCore.Handlers
             var typeName = "";
             var helperTemplateName = "";
 
-            while ((line = reader.ReadLine()) != "</listTemplated>")
+            while ((line = reader.ReadLine()) != null && line != "</listTemplated>")
             {
                 if (line.StartsWith("<T"))
                 {
@@ -790,6 +791,7 @@ namespace ExtensionsCore.Handlers
             List<SubTemplate> templatesByKey)
         {
             var returnTemplate = templatesByKey.First(t => t.FieldName == "default").Template;
+            templatesByKey.ForEach(t => t.IsActive = false);
 
             for (int j = 0; j < templatesByKey.Count; j++)
             {
@@ -895,21 +897,21 @@ namespace ExtensionsCore.Handlers
 
                 //смержили SampleType в одну строку ч/з ", "
                 Dictionary<string, string> clearing2 = keyValues
-                    .Where(v => v.Key.Contains("DataObject.SampleTests[1].SampleTypes["))
+                    .Where(v => v.Key.Contains($"{testPropField}.SampleTypes["))
                     .ToDictionary(v => v.Key, v => v.Value);
 
                 var parts = new List<string>();
 
                 for (int i = 0; i < clearing2.Count; i++)
                 {
-                    string key = $"DataObject.SampleTests[1].SampleTypes[{i}]";
+                    string key = $"{testPropField}.SampleTypes[{i}]";
                     parts.Add(clearing2[key]);
 
                     keyValues.RemoveAll(v => v.Key == key);
                 }
 
-                keyValues.RemoveAll(v => v.Key == "DataObject.SampleTests[1].SampleTypes");
-                keyValues.Add(new KeyValuePair<string, string>("DataObject.SampleTests[1].SampleTypes", string.Join(", ", parts)));
+                keyValues.RemoveAll(v => v.Key == $"{testPropField}.SampleTypes");
+                keyValues.Add(new KeyValuePair<string, string>($"{testPropField}.SampleTypes", string.Join(", ", parts)));
 
 
                 foreach (var keyValue in keyValues)
@@ -937,20 +939,21 @@ namespace ExtensionsCore.Handlers
 
             File.Copy(originalImage, imagePath);
 
-            using (Bitmap bitmap = new Bitmap(Image.FromFile(originalImage)))
+            using (var image = Image.FromFile(originalImage))
+            using (Bitmap bitmap = new Bitmap(image))
             {
                 using (var graph = Graphics.FromImage(bitmap))
                 {
                     int count = 1;
                     foreach (XPoint point in points)
                     {
-                        Font font = new Font("Arial", 18);
+                        using Font font = new Font("Arial", 18);
 
-                        SolidBrush brush = new SolidBrush(Color.Black);
+                        using SolidBrush brush = new SolidBrush(Color.Black);
 
-                        Pen pen = new Pen(Color.Black, 5F);
+                        using Pen pen = new Pen(Color.Black, 5F);
 
-                        StringFormat format = new StringFormat();
+                        using StringFormat format = new StringFormat();
                         int iImageWidth = bitmap.Width;
                         int iImageHeight = bitmap.Height;
                         int iX = (int)(point.X * iImageWidth);
@@ -966,7 +969,7 @@ namespace ExtensionsCore.Handlers
 
                 using (var memory = new MemoryStream())
                 {
-                    Bitmap b = new Bitmap(bitmap);
+                    using Bitmap b = new Bitmap(bitmap);
                     b.Save(memory, ImageFormat.Png);
                     File.WriteAllBytes(imagePath, memory.ToArray());
                 }
@@ -1081,7 +1084,7 @@ namespace ExtensionsCore.Handlers
                                 {
                                     str = reader.ReadLine();
                                     lineStr = str;
-                                } while (str != "<hideSection>" + sectionName);
+                                } while (str != null && str != "<hideSection>" + sectionName);
                             }
                         }
 
@@ -1119,7 +1122,7 @@ namespace ExtensionsCore.Handlers
                     {
                         str = reader.ReadLine();
                         line = str;
-                    } while (str != "<hideSection>" + sectionName);
+                    } while (str != null && str != "<hideSection>" + sectionName);
 
                     return "";
                 }
@@ -1151,7 +1154,7 @@ namespace ExtensionsCore.Handlers
                     {
                         str = reader.ReadLine();
                         line = str;
-                    } while (str != "<hideSectionAny>" + sectionName);
+                    } while (str != null && str != "<hideSectionAny>" + sectionName);
 
                     return "";
                 }
@@ -1258,7 +1261,7 @@ namespace ExtensionsCore.Handlers
                     {
                         str = reader.ReadLine();
                         line = str;
-                    } while (str != "<hideNotSection>" + sectionName);
+                    } while (str != null && str != "<hideNotSection>" + sectionName);
 
                     return "";
                 }
@@ -1288,7 +1291,7 @@ namespace ExtensionsCore.Handlers
                     {
                         str = reader.ReadLine();
                         line = str;
-                    } while (str != "<hideNotSectionAny>" + sectionName);
+                    } while (str != null && str != "<hideNotSectionAny>" + sectionName);
 
                     return "";
                 }
@@ -1300,7 +1303,7 @@ namespace ExtensionsCore.Handlers
                 {
                     str = reader.ReadLine();
                     line = str;
-                } while (str != "<hideNotSectionAny>" + sectionName);
+                } while (str != null && str != "<hideNotSectionAny>" + sectionName);
 
                 return "";
             }
@@ -1329,7 +1332,7 @@ namespace ExtensionsCore.Handlers
                     {
                         str = reader.ReadLine();
                         line = str;
-                    } while (str != "<hideNotSection>" + sectionName);
+                    } while (str != null && str != "<hideNotEmptySection>" + sectionName);
 
                     return "";
                 }
@@ -1359,7 +1362,7 @@ namespace ExtensionsCore.Handlers
                 {
                     str = reader.ReadLine();
                     line = str;
-                } while (str != "<hideEmptyPanel>" + sectionName);
+                } while (str != null && str != "<hideEmptyPanel>" + sectionName);
 
                 return "";
             }
@@ -1423,6 +1426,11 @@ namespace ExtensionsCore.Handlers
 
                     wholeTemplate = wholeTemplate.Replace(@"<\#" + dk + ">", value, StringComparison.InvariantCultureIgnoreCase);
                 }
+            }
+
+            if (isArray)
+            {
+                wholeTemplate = wholeTemplate.Replace(@"<\#" + propertyName + ">", @"\bgroup\obeylines " + propertyValue + @"\egroup ", StringComparison.InvariantCultureIgnoreCase);
             }
 
             var result = new StringBuilder();
@@ -1659,6 +1667,7 @@ namespace ExtensionsCore.Handlers
             {
                 fileNameBase = Path.GetFileNameWithoutExtension(fileNameBase);
                 fileNameBase = Path.GetFileNameWithoutExtension(fileNameBase);
+                if (string.IsNullOrEmpty(fileNameBase)) return;
                 var filePath = Path.Combine(FileSettingsFull.TemplateFolder ?? "", fileNameBase ?? "");
 
                 try

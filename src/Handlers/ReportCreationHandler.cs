@@ -347,6 +347,7 @@ namespace ExtensionsCore.Handlers
 
                                 if (subTemplates.ContainsKey("###OrderResultsLabels"))
                                 {
+                                    generalLabels.Clear();
                                     List<KeyValuePair<string, string>> labelProps = record.Where(d => d.Key.StartsWith("OrderResults[")).ToList();
                                     for (int i = 0; i < labelProps.Count(); i++)
                                     {
@@ -438,7 +439,7 @@ namespace ExtensionsCore.Handlers
                 var fileName = fileNameBase + ".pdf";
                 var destinationFileName = await GenerateManifestReport(tex, fileName, cancellationToken, engine);
 
-                if (request.SetPageNumbers)
+                if (request.SetPageNumbers && !IsNullOrEmpty(destinationFileName))
                 {
                     DrawPageNumber(destinationFileName, destinationFileName);
                 }
@@ -603,7 +604,7 @@ namespace ExtensionsCore.Handlers
 
                 while (line != "<hideNotSectionAny>" + sectionName)
                 {
-                    if (i == template.Count)
+                    if (i == template.Count - 1)
                     {
                         break;
                     }
@@ -634,7 +635,7 @@ namespace ExtensionsCore.Handlers
                     {
                         var subTemplateName = writeline.Replace("<SubTemplateStart>", "");
                         List<string> temps = new List<string>();
-                        while ((writeline = reader.ReadLine()) != "<SubTemplateEnd>")
+                        while ((writeline = reader.ReadLine()) != null && writeline != "<SubTemplateEnd>")
                         {
                             temps.Add(writeline);
                         }
@@ -686,7 +687,7 @@ namespace ExtensionsCore.Handlers
             string templateEngry = String.Empty;
             foreach (var record in item)
             {
-                templateEngry += $@"{record.Key} : <\#DataObject.{record.Key}>{Environment.NewLine}{Environment.NewLine}";
+                templateEngry += $@"{NormilizeTexString(record.Key)} : <\#DataObject.{record.Key}>{Environment.NewLine}{Environment.NewLine}";
             }
 
             return texTemplate.Replace(@"<\#DATA>", templateEngry, StringComparison.InvariantCultureIgnoreCase);
@@ -799,7 +800,7 @@ namespace ExtensionsCore.Handlers
                 }
             }
 
-            return "\\textbf{" + NormilizeTexString(Join(", ", items) + aft) + "}";
+            return items.Any() ? "\\textbf{" + Join(", ", items) + aft + "}" : bef;
         }
 
         private string? DoTestList(string? line, Dictionary<string, string> data)
@@ -1154,7 +1155,7 @@ namespace ExtensionsCore.Handlers
                                 {
                                     var aa = reader.ReadLine();
                                     writeline = aa;
-                                } while (writeline != "<hideSection>" + secName);
+                                } while (writeline != null && writeline != "<hideSection>" + secName);
                             }
                         }
                         wholeTempateString = wholeTempateString.Replace("<hideSection>" + secName, "", StringComparison.InvariantCultureIgnoreCase);
@@ -1196,7 +1197,7 @@ namespace ExtensionsCore.Handlers
                     {
                         var aa = reader.ReadLine();
                         line = aa;
-                    } while (line != "<hideSection>" + secName);
+                    } while (line != null && line != "<hideSection>" + secName);
 
                     return "";
                 }
@@ -1233,7 +1234,7 @@ namespace ExtensionsCore.Handlers
                     {
                         var aa = reader.ReadLine();
                         line = aa;
-                    } while (line != "<hideNotSection>" + secName);
+                    } while (line != null && line != "<hideNotSection>" + secName);
 
                     return "";
                 }
@@ -1268,7 +1269,7 @@ namespace ExtensionsCore.Handlers
                     {
                         var aa = reader.ReadLine();
                         line = aa;
-                    } while (line != "<hideNotEmptySection>" + secName);
+                    } while (line != null && line != "<hideNotEmptySection>" + secName);
 
                     return "";
                 }
@@ -1349,6 +1350,14 @@ namespace ExtensionsCore.Handlers
                 //Regular Element processing
                 wholeTemplate = wholeTemplate.Replace(@"<\#" + variableName + ">",
                    value,
+                   StringComparison.InvariantCultureIgnoreCase);
+            }
+
+            //Last section processing
+            if (temlplateFilled)
+            {
+                wholeTemplate = wholeTemplate.Replace(@"<\#" + templateTopElemetCurrent + ">",
+                   "\\bgroup\\obeylines " + templateTopElementValue + "\\egroup ",
                    StringComparison.InvariantCultureIgnoreCase);
             }
 
@@ -1434,6 +1443,14 @@ namespace ExtensionsCore.Handlers
                 //Regular Element processing
                 templateLine = templateLine.Replace(@"<\#" + variableName + ">",
                    value,
+                   StringComparison.InvariantCultureIgnoreCase);
+            }
+
+            //Last section processing
+            if (temlplateFilled)
+            {
+                templateLine = templateLine.Replace(@"<\#" + templateTopElemetCurrent + ">",
+                   "\\bgroup\\obeylines " + templateTopElementValue + "\\egroup ",
                    StringComparison.InvariantCultureIgnoreCase);
             }
 
@@ -1535,7 +1552,7 @@ namespace ExtensionsCore.Handlers
                     if (writeline.Contains("<SubTemplateStart>"))
                     {
                         List<string> subTemplateForRecord = new List<string>();
-                        while ((writeline = reader.ReadLine()) != "<SubTemplateEnd>")
+                        while ((writeline = reader.ReadLine()) != null && writeline != "<SubTemplateEnd>")
                         {
                             subTemplateForRecord.Add(writeline);
                         }
@@ -1597,7 +1614,7 @@ namespace ExtensionsCore.Handlers
             {
                 using (var process = new Process())
                 {
-                    cancellationToken.Register(() => { process.Kill(); process!.Dispose(); });
+                    using var registration = cancellationToken.Register(() => { process.Kill(); process!.Dispose(); });
 
                     process.EnableRaisingEvents = false;
                     process.StartInfo.FileName = PdfSetting.LatexCommand;
@@ -1695,10 +1712,10 @@ namespace ExtensionsCore.Handlers
                     File.Delete(fileName + ".pdf");
                 }
                 catch { }
-                //cleanup secondary files
+                //cleanup secondary files, also those named with a suffix after the base
                 var folder = new
                 DirectoryInfo(FileSettingsFull.TemplateFolder);
-                foreach (var file in folder.EnumerateFiles(fileNameBase + ".*"))
+                foreach (var file in folder.EnumerateFiles(fileNameBase + "*"))
                 {
                     try
                     {

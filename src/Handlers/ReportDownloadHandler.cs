@@ -21,7 +21,7 @@ namespace ExtensionsCore.Handlers
     /// </summary>
     public class ReportDownloadHandler : IRequestHandler<ReportDownloadRequest, string>
     {
-        private const string _emptyTexDocument = "\\documentclass[12pt]{article}\\begin{document}<\\#DATA>\\end{document}";
+        private const string _emptyTexDocument = "\\documentclass[12pt]{article}\\usepackage{pdfpages}\\begin{document}#files\\end{document}";
         public FileSettings FileSettingsFull { get; }
         private PdfSettings PdfSetting { get; }
         private SlackService Log { get; }
@@ -92,7 +92,8 @@ namespace ExtensionsCore.Handlers
 
                 foreach (var report in request.Reports)
                 {
-                    var rep = (Path.GetFileNameWithoutExtension(report.Name) ?? "");
+                    // The name goes into the LaTeX merge, so characters that LaTeX reads as commands become "_".
+                    var rep = System.Text.RegularExpressions.Regex.Replace(Path.GetFileNameWithoutExtension(report.Name) ?? "", @"[^\w .()-]", "_");
                     var destination = fileNameBase + "!" + rep + ".pdf";
                     tasks.Add(Task.Run(() => action(report, destination), cancellationToken));
                     fileNames.Add(destination);
@@ -138,14 +139,14 @@ namespace ExtensionsCore.Handlers
 
                 resultFile = Path.GetFileNameWithoutExtension(resultFile);
 
-                // The "!" in the temporary name separates the two URL segments. For example, base
-                // "abc" with three reports gives "abc!3_Reports", which becomes docId "abc" and
+                // The last "!" in the temporary name separates the two URL segments. For example,
+                // base "abc" with three reports gives "abc!3_Reports", which becomes docId "abc" and
                 // subFolder "3_Reports". A single report is copied to "abc!1_Reports" the same way,
                 // since the downloaded file itself is deleted below.
                 var tmp = resultFile.Split("!");
 
-                var docId = tmp[0];
-                var subFolder = tmp[1];
+                var docId = string.Join("!", tmp[..^1]);
+                var subFolder = tmp[^1];
 
                 var returnPath = $"{PdfSetting.BaseUrl}/pdf/download/{docId}/{subFolder}".Replace("//pdf", "/pdf");
 
@@ -343,7 +344,7 @@ namespace ExtensionsCore.Handlers
 
                 using (Process process = new Process())
                 {
-                    cancellationToken.Register(() =>
+                    using var registration = cancellationToken.Register(() =>
                     {
                         process.Kill();
                         process.Dispose();

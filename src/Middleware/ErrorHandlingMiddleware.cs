@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using ALDANIX.Business;
 using System;
 using System.Collections.Generic;
@@ -30,16 +31,17 @@ namespace ExtensionsCore.Middleware
         /// </summary>
         /// <param name="context">The HTTP Context that is passed to listerner.</param>
         /// <returns></returns>
-        public async Task Invoke(HttpContext context)
+        public async Task Invoke(HttpContext context, ILogger<ErrorHandlingMiddleware> logger)
         {
             try
             {
-                // Any exception thrown further down the pipeline is caught here and turned into a
-                // JSON 500 reply.
+                // Any exception thrown further down the pipeline is caught here, logged and turned
+                // into a JSON 500 reply.
                 await next(context);
             }
             catch (Exception ex)
             {
+                logger.LogError(ex, "Unhandled error in {Method} {Path}", context.Request.Method, context.Request.Path);
                 await HandleExceptionAsync(context, ex);
             }
         }

@@ -23,6 +23,7 @@ namespace ExtensionsCore.Services
         private readonly TimeSpan _timeout;
         private HttpClient _httpClient;
         private HttpClientHandler _httpClientHandler;
+        private readonly object _clientLock = new object();
         private readonly string _baseUrl;
         private const string MediaTypeJson = "application/json";
         private readonly string _sessionId;
@@ -343,9 +344,12 @@ namespace ExtensionsCore.Services
         // Method to lazily initialize the HttpClient if it hasn't been already.
         private void EnsureHttpClientCreated()
         {
-            if (_httpClient == null)
+            lock (_clientLock)
             {
-                CreateHttpClient(); // Creates the HttpClient instance.
+                if (_httpClient == null)
+                {
+                    CreateHttpClient(); // Creates the HttpClient instance.
+                }
             }
         }
 
@@ -364,7 +368,7 @@ namespace ExtensionsCore.Services
         // Method to normalize the base URL by appending a slash if necessary.
         private static string NormalizeBaseUrl(string url)
         {
-            if (!url.EndsWith("/"))
+            if (!string.IsNullOrEmpty(url) && !url.EndsWith("/"))
             {
                 return url + "/";
             }
