@@ -30,6 +30,7 @@ namespace ExtensionsCore.Middleware
         /// Unhandled Error Reporter.
         /// </summary>
         /// <param name="context">The HTTP Context that is passed to listerner.</param>
+        /// <param name="logger">The logger that records the error.</param>
         /// <returns></returns>
         public async Task Invoke(HttpContext context, ILogger<ErrorHandlingMiddleware> logger)
         {
