@@ -99,11 +99,10 @@ namespace ExtensionsCore
 
         private T LoadFromFile<T>(string filePath)
         {
-            var fileInfo = filePath;
-            if (!File.Exists(fileInfo))
+            if (!File.Exists(filePath))
                 return default(T);
 
-            var dataObject = File.ReadAllText(fileInfo);
+            var dataObject = File.ReadAllText(filePath);
             var loadedObject = Deserialize<T>(dataObject);
             return loadedObject;
         }

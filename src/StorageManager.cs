@@ -492,24 +492,17 @@ Stack: ReportRepository.AWSUploadReportAsync", "");
         public static void CleanUpTempFolderEvery5(string folder)
         {
             tempFolderToClean = folder;
-            System.Threading.Timer timer = new System.Threading.Timer(new TimerCallback(CleanUpTempFolder));
-            cleanupTimer = timer;
-            var start = DateTime.Now;
-            var end = DateTime.Now.AddMinutes(15);
-
-            var duration = end - start;
-            timer.Change(duration, new TimeSpan(0, 15, 0)); //Time for first start, time for restart
+            cleanupTimer = new System.Threading.Timer(new TimerCallback(CleanUpTempFolder));
+            cleanupTimer.Change(new TimeSpan(0, 15, 0), new TimeSpan(0, 15, 0)); //Time for first start, time for restart
         }
 
         static void CleanUpTempFolder(object state)
         {
             // Only files whose names start with '_' are considered, and each is deleted once its
             // last write is more than 15 minutes old.
-            var pdfFiles = System.IO.Directory.EnumerateFiles(tempFolderToClean, @"_*.*");
-            var pdfFolder = Path.Combine(tempFolderToClean, "pdf");
-            var encrypted = Directory.Exists(pdfFolder) ? System.IO.Directory.EnumerateFiles(pdfFolder) : Enumerable.Empty<string>();
+            var tempFiles = System.IO.Directory.EnumerateFiles(tempFolderToClean, @"_*.*");
 
-            foreach (var item in pdfFiles)
+            foreach (var item in tempFiles)
             {
                 try
                 {

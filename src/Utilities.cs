@@ -51,7 +51,6 @@ namespace ExtensionsCore
         static string GetPathKey(JToken jToken)
         {
             var pathKey = jToken.Path;
-            var path = pathKey;
             var arrPath = pathKey.Split('.');
             var list = new List<string>();
             foreach (var item in arrPath)
@@ -68,10 +67,9 @@ namespace ExtensionsCore
         {
             get
             {
-                string absPath = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
+                string appPath = System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
 
-                // to get rid of file:/// path for Linux. also done for Kestral compatibility
-                var appPath = absPath;
+                // to get rid of file:/// path for Linux. also done for Kestrel compatibility
             if (appPath.StartsWith(@"file:\"))
             {
                 appPath = appPath.Substring(6);

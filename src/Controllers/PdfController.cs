@@ -794,8 +794,6 @@ namespace ExtensionsCore.Controllers
         [HttpPost("AppendCsv")]
         public async Task<IActionResult> AppendCsv([FromBody] object dataObject)
         {
-            string fileType = "csv";
-
             var requestObj = (JObject)JToken.FromObject(dataObject);
             Guid? csvGuid = Guid.Parse((string)requestObj["fileGuid"]);
 

@@ -52,7 +52,7 @@ namespace ExtensionsCore.Controllers
             string challengeKey = string.Empty;
             string template = "challengeDefault.html";
 
-            Dictionary<string, string> dict = Utilities.FlattenJson((dynamic)dataObject);
+            Dictionary<string, string> dict = Utilities.FlattenJson(dataObject);
 
             foreach (string key in dict.Keys) {
                 if (key.ToLower() == "emailto") {
@@ -98,7 +98,7 @@ namespace ExtensionsCore.Controllers
             if (keyInt < 0) {
                 return false;
             }
-            return _totp.ValidateCode(_secret, keyInt, (int)Math.Round((double)OTP_EXPIRATION_MINUTES * (double)2, 0), emailTo);
+            return _totp.ValidateCode(_secret, keyInt, OTP_EXPIRATION_MINUTES * 2, emailTo);
         }
 
 

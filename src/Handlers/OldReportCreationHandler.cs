@@ -1067,7 +1067,6 @@ namespace ExtensionsCore.Handlers
                             lineStr.Replace("<hideSection>", "", StringComparison.InvariantCultureIgnoreCase);
                         var split = reformated.Split(';');
                         if (split.Count() == 1) return lineStr;
-                        var line = lineStr;
                         var sectionName = split[0];
                         var propName = "DataObject." + split[1];
                         var value = split[2];
@@ -1083,7 +1082,6 @@ namespace ExtensionsCore.Handlers
                                 do
                                 {
                                     str = reader.ReadLine();
-                                    lineStr = str;
                                 } while (str != null && str != "<hideSection>" + sectionName);
                             }
                         }
@@ -1121,7 +1119,6 @@ namespace ExtensionsCore.Handlers
                     do
                     {
                         str = reader.ReadLine();
-                        line = str;
                     } while (str != null && str != "<hideSection>" + sectionName);
 
                     return "";
@@ -1153,7 +1150,6 @@ namespace ExtensionsCore.Handlers
                     do
                     {
                         str = reader.ReadLine();
-                        line = str;
                     } while (str != null && str != "<hideSectionAny>" + sectionName);
 
                     return "";
@@ -1260,7 +1256,6 @@ namespace ExtensionsCore.Handlers
                     do
                     {
                         str = reader.ReadLine();
-                        line = str;
                     } while (str != null && str != "<hideNotSection>" + sectionName);
 
                     return "";
@@ -1290,7 +1285,6 @@ namespace ExtensionsCore.Handlers
                     do
                     {
                         str = reader.ReadLine();
-                        line = str;
                     } while (str != null && str != "<hideNotSectionAny>" + sectionName);
 
                     return "";
@@ -1302,7 +1296,6 @@ namespace ExtensionsCore.Handlers
                 do
                 {
                     str = reader.ReadLine();
-                    line = str;
                 } while (str != null && str != "<hideNotSectionAny>" + sectionName);
 
                 return "";
@@ -1331,7 +1324,6 @@ namespace ExtensionsCore.Handlers
                     do
                     {
                         str = reader.ReadLine();
-                        line = str;
                     } while (str != null && str != "<hideNotEmptySection>" + sectionName);
 
                     return "";
@@ -1361,7 +1353,6 @@ namespace ExtensionsCore.Handlers
                 do
                 {
                     str = reader.ReadLine();
-                    line = str;
                 } while (str != null && str != "<hideEmptyPanel>" + sectionName);
 
                 return "";
@@ -1533,10 +1524,9 @@ namespace ExtensionsCore.Handlers
             //process tex to pdf file
             var file = await ProcessTex2PdfV2(baseFileName, cancellationToken);
 
-            var filename = file;
-            MergePDFs(filename, filename, externalPDFs, orderId, patientName);
+            MergePDFs(file, file, externalPDFs, orderId, patientName);
 
-            return filename;
+            return file;
         }
 
         private void MergePDFs(string masterFile, string outputFilePath, List<string> attachments, string orderId, string patientName)
@@ -1633,8 +1623,7 @@ namespace ExtensionsCore.Handlers
             //если все-таки нет файла
             var message = new List<string>();
             message.Add("ERROR with PDF report Creation!");
-            var logStr = await ReadLogFile(baseFileName);
-            message.Add(logStr);
+            message.Add(await ReadLogFile(baseFileName));
             throw new ReportCreationException(string.Join("\n", message.ToArray()));
         }
 
@@ -1644,8 +1633,7 @@ namespace ExtensionsCore.Handlers
             var tex = _emptyTexDocument;
             if (File.Exists(path))
             {
-                var customTemplate = await File.ReadAllTextAsync(path, cancellationToken);
-                tex = customTemplate;
+                tex = await File.ReadAllTextAsync(path, cancellationToken);
             }
 
             var mergeText = string.Join(" ", files.Select(f => @"\includepdf[pages=-]{" + f + "}"));
@@ -1677,9 +1665,8 @@ namespace ExtensionsCore.Handlers
                 }
                 catch { }
 
-                var fileNameBase1 = fileNameBase;
                 var info = new DirectoryInfo(FileSettingsFull.TemplateFolder);
-                foreach (var file in info.EnumerateFiles($"{fileNameBase1}.*"))
+                foreach (var file in info.EnumerateFiles($"{fileNameBase}.*"))
                 {
                     try { file.Delete(); } catch { }
                 }

@@ -43,10 +43,9 @@ namespace ExtensionsCore.Handlers
             // name stem and the final segment of the returned address, so all three must stay
             // identical.
             string guid = $"_{System.Guid.NewGuid().ToString()}";
-            string fileNameBase = string.IsNullOrEmpty(guid) ? "" : guid;
             // These values are set before saving so that they are part of the serialized request
             // file.
-            request.FileNameBase = fileNameBase;
+            request.FileNameBase = guid;
             request.TemplateName = "merge.tex";
 
             // The saved request is named "<guid>.Request" in the template folder; the returned
@@ -84,8 +83,7 @@ namespace ExtensionsCore.Handlers
 
             string trimmedName = System.IO.Path.GetFileNameWithoutExtension(destination);
 
-            string url1 = $"{PdfSetting.BaseUrl}/pdf/download/{trimmedName}".Replace("//pdf", "/pdf");
-            return url1;
+            return $"{PdfSetting.BaseUrl}/pdf/download/{trimmedName}".Replace("//pdf", "/pdf");
         }
 
     }

@@ -1153,8 +1153,7 @@ namespace ExtensionsCore.Handlers
                                 wholeTempateString = wholeTempateString.Replace(writeline, "", StringComparison.InvariantCultureIgnoreCase);
                                 do
                                 {
-                                    var aa = reader.ReadLine();
-                                    writeline = aa;
+                                    writeline = reader.ReadLine();
                                 } while (writeline != null && writeline != "<hideSection>" + secName);
                             }
                         }
@@ -1195,8 +1194,7 @@ namespace ExtensionsCore.Handlers
                 {
                     do
                     {
-                        var aa = reader.ReadLine();
-                        line = aa;
+                        line = reader.ReadLine();
                     } while (line != null && line != "<hideSection>" + secName);
 
                     return "";
@@ -1232,8 +1230,7 @@ namespace ExtensionsCore.Handlers
                 {
                     do
                     {
-                        var aa = reader.ReadLine();
-                        line = aa;
+                        line = reader.ReadLine();
                     } while (line != null && line != "<hideNotSection>" + secName);
 
                     return "";
@@ -1267,8 +1264,7 @@ namespace ExtensionsCore.Handlers
                 {
                     do
                     {
-                        var aa = reader.ReadLine();
-                        line = aa;
+                        line = reader.ReadLine();
                     } while (line != null && line != "<hideNotEmptySection>" + secName);
 
                     return "";

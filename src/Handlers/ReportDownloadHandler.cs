@@ -296,7 +296,6 @@ namespace ExtensionsCore.Handlers
             var templatePath = Path.Combine(TempFolder ?? "", "merge.tex");
 
             var texDocument = _emptyTexDocument;
-            var bytes = new byte[0];
 
             var destinationFileBase = Path.GetFileNameWithoutExtension(destinationFile);
             try
@@ -304,8 +303,7 @@ namespace ExtensionsCore.Handlers
 
                 if (System.IO.File.Exists(templatePath))
                 {
-                    var texContent = await System.IO.File.ReadAllTextAsync(templatePath, cancellationToken);
-                    texDocument = texContent;
+                    texDocument = await System.IO.File.ReadAllTextAsync(templatePath, cancellationToken);
                 }
 
                 // Each source is included with all of its pages, in list order. The names are
@@ -319,7 +317,7 @@ namespace ExtensionsCore.Handlers
                 var destinationFilePath = Path.Combine(TempFolder, destinationFileBase ?? "");
                 await System.IO.File.WriteAllTextAsync(destinationFilePath + ".tex", texDocument);
 
-                var destinationFilePath2 = await ProcessTex2PdfV2(destinationFileBase, cancellationToken);
+                await ProcessTex2PdfV2(destinationFileBase, cancellationToken);
 
                 return true;
             }

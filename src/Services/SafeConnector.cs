@@ -316,9 +316,6 @@ namespace ExtensionsCore.Services
             _httpClientHandler.CookieContainer = cookieContainer;
 
 
-
-            var ssa = FileCache.Serialize(_httpClientHandler);
-
             if (_sessionId != null)
             {
                 // Attaching session cookie if present.
