@@ -93,7 +93,7 @@ namespace ExtensionsCore
 
             // Runs once, while services are registered, before any request is handled.
             CleanTempFolder(fileSettings.TemplateFolder);
-            StorageManager.CleanUpTempFolderEvery5(fileSettings.TemplateFolder);
+            StorageManager.CleanUpTempFolderEvery15(fileSettings.TemplateFolder);
 
             services.Configure<SmsSettings>(Configuration.GetSection("SmsSettings"));
             services.AddSingleton(provider => provider.GetRequiredService<IOptions<SmsSettings>>().Value);
@@ -128,10 +128,10 @@ namespace ExtensionsCore
             {
                 // Only top-level files whose names start with an underscore are removed; every
                 // file directly in the pdf subfolder is removed as well.
-                var folder1 = Directory.EnumerateFiles(tempFolder, "_*.*");
+                var underscoreFiles = Directory.EnumerateFiles(tempFolder, "_*.*");
                 var pdfFolder = Path.Combine(tempFolder, "pdf");
-                var folder2 = Directory.Exists(pdfFolder) ? Directory.EnumerateFiles(pdfFolder) : Enumerable.Empty<string>();
-                var cleanup = folder1.Concat(folder2);
+                var pdfFiles = Directory.Exists(pdfFolder) ? Directory.EnumerateFiles(pdfFolder) : Enumerable.Empty<string>();
+                var cleanup = underscoreFiles.Concat(pdfFiles);
                 foreach (var s in cleanup)
                 {
                     try

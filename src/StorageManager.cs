@@ -378,7 +378,7 @@ Exception: {ex.ToString()}", "");
         void SetupLocalStorageLocation(ReportInfo info)
         {
             var location = Settings.ReportStorageLocation;
-            string path = GetPathBinary(Guid.NewGuid().ToString());
+            string path = GetPathHex(Guid.NewGuid().ToString());
             var setPath = System.IO.Path.Combine(location, path);
             if (!System.IO.Directory.Exists(setPath))
             {
@@ -387,16 +387,16 @@ Exception: {ex.ToString()}", "");
 
             string fileName = info.Name ?? "";
             fileName = MakeFileFriendly(fileName);
-            string directoryName = Path.ChangeExtension(fileName, ".encrypted");
+            string encryptedName = Path.ChangeExtension(fileName, ".encrypted");
 
-            var endPath = System.IO.Path.Combine(setPath, directoryName);
+            var endPath = System.IO.Path.Combine(setPath, encryptedName);
             int i = 0;
             while (System.IO.File.Exists(endPath))
             {
                 i++;
                 // Collisions add a prefix, e.g. "(1) report.encrypted", "(2) report.encrypted",
                 // always built from the unprefixed name.
-                fileName = $@"({i}) {directoryName}";
+                fileName = $@"({i}) {encryptedName}";
                 endPath = System.IO.Path.Combine(location, path, fileName);
             }
 
@@ -431,17 +431,17 @@ Exception: {ex.ToString()}", "");
         /// Takes the first run of digits in the key, writes it in hex and makes one directory level
         /// per hex digit, e.g. 1234 -&gt; "4d2" -&gt; "4\d\2".
         /// </summary>
-        string GetPathBinary(string key, char separator = '\\')
+        string GetPathHex(string key, char separator = '\\')
         {
             // Throws if the key has no digits, or if the digits overflow Int64.
-            Int64 val = Convert.ToInt64(Regex.Match(key, @"\d+").Value);
+            Int64 number = Convert.ToInt64(Regex.Match(key, @"\d+").Value);
             StringBuilder path = new StringBuilder();
-            string binary = Convert.ToString(val, 16);
+            string hex = Convert.ToString(number, 16);
 
-            for (int i = 0; i <= binary.Length - 1; i++)
+            for (int i = 0; i <= hex.Length - 1; i++)
             {
                 path.Append(separator, 1);
-                path.Append(binary[i], 1);
+                path.Append(hex[i], 1);
             }
 
             return path.ToString().Remove(0, 1);
@@ -489,7 +489,7 @@ Stack: ReportRepository.AWSUploadReportAsync", "");
         /// Both the first run and every later run come 15 minutes apart; the timer is kept in a
         /// static field so it is not garbage-collected.
         /// </summary>
-        public static void CleanUpTempFolderEvery5(string folder)
+        public static void CleanUpTempFolderEvery15(string folder)
         {
             tempFolderToClean = folder;
             cleanupTimer = new System.Threading.Timer(new TimerCallback(CleanUpTempFolder));

@@ -59,12 +59,12 @@ namespace ExtensionsCore.Controllers
         public IActionResult ReportDownload(string filename)
         {
             var extractedFile = filename + ".pdf";
-            var filenameS = filename.Split('!');
+            var filenameParts = filename.Split('!');
             var loadFolder = FileSettingsFull.TemplateFolder;
-            if (filenameS.Count() > 1)
+            if (filenameParts.Count() > 1)
             {
-                var originalFile = filenameS[1];
-                var fileFolder = filenameS[0];
+                var originalFile = filenameParts[1];
+                var fileFolder = filenameParts[0];
                 loadFolder = Path.Combine(FileSettingsFull.TemplateFolder, fileFolder);
                 var relativeFolder = Path.GetRelativePath(FileSettingsFull.TemplateFolder, loadFolder);
                 if (relativeFolder == ".." || relativeFolder.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relativeFolder))
@@ -88,12 +88,12 @@ namespace ExtensionsCore.Controllers
                 return new NoContentResult();
             }
             var fs = new FileStream(fileNewPath, FileMode.Open);
-            var z = new ContentDisposition()
+            var contentDisposition = new ContentDisposition()
             {
                 FileName = extractedFile,
                 Inline = true  // false = prompt the user for downloading;  true = browser to try to show the file inline
             };
-            Response.Headers.Add("Content-Disposition", z.ToString());
+            Response.Headers.Add("Content-Disposition", contentDisposition.ToString());
             Response.Headers.Add("X-Content-Type-Options", "nosniff");
             return new FileStreamResult(fs, "application/pdf");
         }
@@ -106,12 +106,12 @@ namespace ExtensionsCore.Controllers
                 return new NoContentResult();
             }
             var fs = new FileStream(fileNewPath, FileMode.Open);
-            var z = new ContentDisposition()
+            var contentDisposition = new ContentDisposition()
             {
                 FileName = filename + ".pdf",
                 Inline = true  // false = prompt the user for downloading;  true = browser to try to show the file inline
             };
-            Response.Headers.Add("Content-Disposition", z.ToString());
+            Response.Headers.Add("Content-Disposition", contentDisposition.ToString());
             Response.Headers.Add("X-Content-Type-Options", "nosniff");
             return new FileStreamResult(fs, "application/pdf");
         }
@@ -775,8 +775,8 @@ namespace ExtensionsCore.Controllers
                 {
                     var nonRepeatGuid = Guid.NewGuid();
                     var fileTemp = Path.Combine(FileSettingsFull.TemplateFolder ?? "", nonRepeatGuid.ToString() + ".pdf");
-                    var b64b = Convert.FromBase64String((string)b64String);
-                    System.IO.File.WriteAllBytes(fileTemp, b64b);
+                    var pdfBytes = Convert.FromBase64String((string)b64String);
+                    System.IO.File.WriteAllBytes(fileTemp, pdfBytes);
                     filesToClean.Add(nonRepeatGuid.ToString());
                     Task.Run(() => CleanupDataFolder(nonRepeatGuid.ToString()));
                 }
@@ -1114,13 +1114,13 @@ namespace ExtensionsCore.Controllers
             }
         }
 
-        private void ProcessTex2PdfV2(string texTemplateFile)
+        private void ProcessTex2PdfV2(string baseFileName)
         {
             using var p = new Process();
             p.EnableRaisingEvents = false;
             p.StartInfo.FileName = PdfSetting.LatexCommand;
             p.StartInfo.WorkingDirectory = FileSettingsFull.TemplateFolder;
-            p.StartInfo.Arguments = "\"" + texTemplateFile + ".tex\"" + " -interaction=nonstopmode -quiet";
+            p.StartInfo.Arguments = "\"" + baseFileName + ".tex\"" + " -interaction=nonstopmode -quiet";
             p.Start();
             if (!p.WaitForExit(60000))
             {

@@ -66,7 +66,7 @@ namespace ExtensionsCore.Controllers
 
             if (challengeKey.Length == 0) {
                 //send email
-                EmailController _emailController = new EmailController(EmailSetting, FileSetting, _slackService);
+                EmailController emailController = new EmailController(EmailSetting, FileSetting, _slackService);
 
                 EmailSendRequest emailSendReq = new();
                 emailSendReq.Subject = EmailSetting.Value.TwoFactorSubject;
@@ -77,7 +77,7 @@ namespace ExtensionsCore.Controllers
                 emailSendReq.Parameters["CHALLENGEKEY"] = GetChallenge(emailTo);
                 emailSendReq.Parameters["TIMEOUT"] = OTP_EXPIRATION_MINUTES;
 
-                _emailController.SendEmail(emailSendReq);
+                emailController.SendEmail(emailSendReq);
 
                 return new[] { "challengeAccepted" };
             } else {

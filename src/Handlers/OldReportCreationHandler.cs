@@ -78,10 +78,10 @@ namespace ExtensionsCore.Handlers
                 }
 
                 //для Report-ов - объединяем в один файл
-                var file1 = await CombineFiles(fileNameBase, files, cancellationToken);
-                if (string.IsNullOrEmpty(file1))
+                var combinedFile = await CombineFiles(fileNameBase, files, cancellationToken);
+                if (string.IsNullOrEmpty(combinedFile))
                     return null;
-                return await File.ReadAllBytesAsync(file1, cancellationToken);
+                return await File.ReadAllBytesAsync(combinedFile, cancellationToken);
             }
             catch (OperationCanceledException)
             {
@@ -274,7 +274,7 @@ namespace ExtensionsCore.Handlers
             var targetTemplate = split[5];
 
 
-            var secondStringBuilder = new List<string>();
+            var filledRows = new List<string>();
             for (int i = 0; i < 100; i++)
             {
                 var colKeys = data.Keys.Where(k => k.Contains($"{collectionName}[{i}]"));
@@ -299,10 +299,10 @@ namespace ExtensionsCore.Handlers
                         NormilizeTexString(a))
                     .Replace("#" + targetList, NormilizeTexString(string.Join(targetDelemiter, objects)));
 
-                secondStringBuilder.Add(part);
+                filledRows.Add(part);
             }
 
-            return string.Join("", secondStringBuilder);
+            return string.Join("", filledRows);
         }
 
         private string DoFromInlineList(string line, Dictionary<string, string> data)
@@ -855,9 +855,9 @@ namespace ExtensionsCore.Handlers
                 double Width = double.Parse(clear[$@"{testPropField}.SampleLocation[{i}].Point.Width"]);
                 double Height = double.Parse(clear[$@"{testPropField}.SampleLocation[{i}].Point.Height"]);
 
-                var poinst = new XPoint(X / Width, Y / Height);
+                var point = new XPoint(X / Width, Y / Height);
 
-                points.Add(poinst);
+                points.Add(point);
 
                 //рендерим темплейт точки на наших данных
                 var locTemplate = templates.First(t => t.FieldName == templateConfig).Template;
@@ -896,16 +896,16 @@ namespace ExtensionsCore.Handlers
 
 
                 //смержили SampleType в одну строку ч/з ", "
-                Dictionary<string, string> clearing2 = keyValues
+                Dictionary<string, string> sampleTypes = keyValues
                     .Where(v => v.Key.Contains($"{testPropField}.SampleTypes["))
                     .ToDictionary(v => v.Key, v => v.Value);
 
                 var parts = new List<string>();
 
-                for (int i = 0; i < clearing2.Count; i++)
+                for (int i = 0; i < sampleTypes.Count; i++)
                 {
                     string key = $"{testPropField}.SampleTypes[{i}]";
-                    parts.Add(clearing2[key]);
+                    parts.Add(sampleTypes[key]);
 
                     keyValues.RemoveAll(v => v.Key == key);
                 }
@@ -916,8 +916,8 @@ namespace ExtensionsCore.Handlers
 
                 foreach (var keyValue in keyValues)
                 {
-                    var key2 = keyValue.Key.Replace($"{testPropField}.", "");
-                    temp = FillVariables(temp, new Dictionary<string, string>() { { key2, keyValue.Value } });
+                    var key = keyValue.Key.Replace($"{testPropField}.", "");
+                    temp = FillVariables(temp, new Dictionary<string, string>() { { key, keyValue.Value } });
                 }
 
                 main = String.Join(Environment.NewLine, new string[] { temp });
@@ -1585,7 +1585,7 @@ namespace ExtensionsCore.Handlers
         {
             string filePath = Path.Combine(FileSettingsFull.TemplateFolder, baseFileName + ".pdf");
 
-            var file = await Task.Run(() =>
+            var pdfCreated = await Task.Run(() =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 using (Process process = new Process())
@@ -1615,7 +1615,7 @@ namespace ExtensionsCore.Handlers
             if (cancellationToken.IsCancellationRequested)
                 return string.Empty;
 
-            if (file)
+            if (pdfCreated)
             {
                 return filePath;
             }

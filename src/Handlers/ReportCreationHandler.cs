@@ -300,18 +300,18 @@ namespace ExtensionsCore.Handlers
                     results.Add(Utilities.FlattenJson(item));
                 }
 
-                var grouped =  results.GroupBy(g => g[groupBy[0]]);
+                var facilityGroups =  results.GroupBy(g => g[groupBy[0]]);
 
-                Dictionary<string, Dictionary<string, List<Dictionary<string, string>>>> grouped2 = new Dictionary<string, Dictionary<string, List<Dictionary<string, string>>>>();
-                foreach (var group in grouped)
+                Dictionary<string, Dictionary<string, List<Dictionary<string, string>>>> testsPerFacility = new Dictionary<string, Dictionary<string, List<Dictionary<string, string>>>>();
+                foreach (var group in facilityGroups)
                 {
-                    var grouped3 = group.GroupBy(g => g[groupBy[1]]);
-                    grouped2.Add(group.Key, grouped3.ToDictionary(k => k.Key, v => v.ToList()));
+                    var testGroups = group.GroupBy(g => g[groupBy[1]]);
+                    testsPerFacility.Add(group.Key, testGroups.ToDictionary(k => k.Key, v => v.ToList()));
                 }
 
 
                 List<string> innerResultsPerFacility = new List<string>();
-                foreach (var itemFacility in grouped2)
+                foreach (var itemFacility in testsPerFacility)
                 {
                     List<string> allDataForFacility = new List<string>();
                     foreach (var itemTest in itemFacility.Value)
@@ -387,54 +387,54 @@ namespace ExtensionsCore.Handlers
                         if (groupBy.Count > 2)
                         {
                             List<string> allDataForFacilityTestGroupBy = new List<string>();
-                            var grouped2Test = itemTest.Value.GroupBy(g => g[groupBy[2]]).ToDictionary(k => k.Key, v => v.ToList());
-                            foreach (var item in grouped2Test)
+                            var subGroups = itemTest.Value.GroupBy(g => g[groupBy[2]]).ToDictionary(k => k.Key, v => v.ToList());
+                            foreach (var item in subGroups)
                             {
-                                List<string> allDataForFacilityTest2 = new List<string>();
-                                List<string> allDataForFacilityTest3 = new List<string>();
-                                foreach (var item3 in item.Value)
+                                List<string> filledInner2 = new List<string>();
+                                List<string> filledInner3 = new List<string>();
+                                foreach (var subRecord in item.Value)
                                 {
-                                    var final3 = ProcessSubTemplate(subTemplates["###Inner3"], item3);
-                                    allDataForFacilityTest3.Add(final3);
+                                    var filledRecord = ProcessSubTemplate(subTemplates["###Inner3"], subRecord);
+                                    filledInner3.Add(filledRecord);
                                 }
-                                var final31 = Join(NewLine, allDataForFacilityTest3);
-                                foreach (var item2 in subTemplates["###Inner2"])
+                                var filledInner3Text = Join(NewLine, filledInner3);
+                                foreach (var inner2Line in subTemplates["###Inner2"])
                                 {
-                                    var final2 = item2.Replace("###Inner3", final31);
-                                    allDataForFacilityTest2.Add(final2);
+                                    var filledLine = inner2Line.Replace("###Inner3", filledInner3Text);
+                                    filledInner2.Add(filledLine);
                                 }
 
-                                var final = ProcessSubTemplate(allDataForFacilityTest2, item.Value.FirstOrDefault());
-                                allDataForFacilityTestGroupBy.Add(final);
+                                var filledSubGroup = ProcessSubTemplate(filledInner2, item.Value.FirstOrDefault());
+                                allDataForFacilityTestGroupBy.Add(filledSubGroup);
                             }
 
-                            var aaa = ProcessSubTemplate(allDataForFacilityTestGroupBy, itemTest.Value.FirstOrDefault());
+                            var filledSubGroups = ProcessSubTemplate(allDataForFacilityTestGroupBy, itemTest.Value.FirstOrDefault());
 
-                            allDataForFacilityTest.Add(aaa);
+                            allDataForFacilityTest.Add(filledSubGroups);
                         }
-                        var result1 = Join(NewLine, allDataForFacilityTest);
+                        var testsText = Join(NewLine, allDataForFacilityTest);
 
                         List<string> groupedTests = new List<string>();
                         foreach (var item in subTemplates["###Inner1"])
                         {
-                            groupedTests.Add(item.Replace("###Inner2", result1));
+                            groupedTests.Add(item.Replace("###Inner2", testsText));
                         }
 
                         var filledTestGroup = ProcessSubTemplate(groupedTests, itemTest.Value.First());
                         allDataForFacility.Add(filledTestGroup);
                     }
-                    var result11 = Join(NewLine, allDataForFacility);
-                    List<string> results2 = new List<string>();
+                    var facilityText = Join(NewLine, allDataForFacility);
+                    List<string> mainTemplate = new List<string>();
                     foreach (var item in subTemplates["###Main"])
                     {
-                        results2.Add(item.Replace("###Inner1", result11));
+                        mainTemplate.Add(item.Replace("###Inner1", facilityText));
                     }
-                    var filledFacility = ProcessSubTemplate(results2, itemFacility.Value.First().Value.First());
+                    var filledFacility = ProcessSubTemplate(mainTemplate, itemFacility.Value.First().Value.First());
                     innerResultsPerFacility.Add(filledFacility);
                 }
 
-                var result2 = Join(NewLine, innerResultsPerFacility);
-                var tex = rootTemplateString.Replace("###Main", result2);
+                var facilitiesText = Join(NewLine, innerResultsPerFacility);
+                var tex = rootTemplateString.Replace("###Main", facilitiesText);
 
                 var fileName = fileNameBase + ".pdf";
                 var destinationFileName = await GenerateManifestReport(tex, fileName, cancellationToken, engine);
@@ -525,11 +525,11 @@ namespace ExtensionsCore.Handlers
                 PdfSharpCore.Pdf.PdfPage page = addNumbersDoc.Pages[idx];
 
                 // Write the page number
-                var totalPageNumbers = new PdfSharpCore.Drawing.XRect(page.Width - 120, page.Height - font.Height - 8, page.Width, 0);
+                var pageNumberArea = new PdfSharpCore.Drawing.XRect(page.Width - 120, page.Height - font.Height - 8, page.Width, 0);
 
                 using (PdfSharpCore.Drawing.XGraphics xGraphics = PdfSharpCore.Drawing.XGraphics.FromPdfPage(page))
                 {
-                    xGraphics.DrawString($"Page {idx + 1} of {addNumbersDoc.Pages.Count}", font, brush, totalPageNumbers);
+                    xGraphics.DrawString($"Page {idx + 1} of {addNumbersDoc.Pages.Count}", font, brush, pageNumberArea);
                 }
             }
 
@@ -784,8 +784,8 @@ namespace ExtensionsCore.Handlers
             var lineRep = line.Replace("<inlineList>", "");
             var parts = lineRep.Split('|');
             var name = parts[0];
-            var bef = parts[1];
-            var aft = parts[2];
+            var defaultText = parts[1];
+            var endingPunctuation = parts[2];
             List<string> items = new List<string>();
             if (name.StartsWith("DataObject."))
             {
@@ -800,7 +800,7 @@ namespace ExtensionsCore.Handlers
                 }
             }
 
-            return items.Any() ? "\\textbf{" + Join(", ", items) + aft + "}" : bef;
+            return items.Any() ? "\\textbf{" + Join(", ", items) + endingPunctuation + "}" : defaultText;
         }
 
         private string? DoTestList(string? line, Dictionary<string, string> data)
@@ -1606,7 +1606,7 @@ namespace ExtensionsCore.Handlers
         {
             var filePath = Path.Combine(FileSettingsFull.TemplateFolder, baseFileName + ".pdf");
 
-            bool exited = await Task.Run(() =>
+            bool pdfCreated = await Task.Run(() =>
             {
                 using (var process = new Process())
                 {
@@ -1635,8 +1635,8 @@ namespace ExtensionsCore.Handlers
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
 
-                    var exitedLocal = process.WaitForExit(ReportCreationTimeout);
-                    if (!exitedLocal)
+                    var exited = process.WaitForExit(ReportCreationTimeout);
+                    if (!exited)
                     {
                         process.Kill();
                     }
@@ -1660,7 +1660,7 @@ namespace ExtensionsCore.Handlers
                 return string.Empty;
             }
 
-            if (exited)
+            if (pdfCreated)
             {
                 return filePath;
             }

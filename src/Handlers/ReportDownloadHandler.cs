@@ -66,7 +66,7 @@ namespace ExtensionsCore.Handlers
 
             cancellationToken.ThrowIfCancellationRequested();
 
-            var c = new StorageSetup
+            var setup = new StorageSetup
             {
                 ReportingConfigSettings = request.Settings,
                 ENCKEYS = request.Keys,
@@ -78,9 +78,9 @@ namespace ExtensionsCore.Handlers
             var fileNames = new List<string>();
             try
             {
-                Manager = new StorageManager(c);
-                var s = new Stopwatch();
-                s.Start();
+                Manager = new StorageManager(setup);
+                var stopwatch = new Stopwatch();
+                stopwatch.Start();
                 var howMany = 0;
 
                 var tasks = new List<Task>();
@@ -93,8 +93,8 @@ namespace ExtensionsCore.Handlers
                 foreach (var report in request.Reports)
                 {
                     // The name goes into the LaTeX merge, so characters that LaTeX reads as commands become "_".
-                    var rep = System.Text.RegularExpressions.Regex.Replace(Path.GetFileNameWithoutExtension(report.Name) ?? "", @"[^\w .()-]", "_");
-                    var destination = fileNameBase + "!" + rep + ".pdf";
+                    var reportName = System.Text.RegularExpressions.Regex.Replace(Path.GetFileNameWithoutExtension(report.Name) ?? "", @"[^\w .()-]", "_");
+                    var destination = fileNameBase + "!" + reportName + ".pdf";
                     tasks.Add(Task.Run(() => action(report, destination), cancellationToken));
                     fileNames.Add(destination);
                 }
@@ -102,9 +102,9 @@ namespace ExtensionsCore.Handlers
                 // and the handler returns an empty string without posting a message.
                 Task.WaitAll(tasks.ToArray(), cancellationToken);
 
-                s.Stop();
+                stopwatch.Stop();
                 howMany = fileNames.Count();
-                Log.PostMessage($"It took {s.ElapsedMilliseconds} ms to copy {howMany} reports to Temp Directory", "");
+                Log.PostMessage($"It took {stopwatch.ElapsedMilliseconds} ms to copy {howMany} reports to Temp Directory", "");
 
                 // The downloads finish in any order, so sorting fixes the page order of the merged
                 // PDF. Names are taken in descending order, so "abc!b.pdf" comes before
@@ -143,10 +143,10 @@ namespace ExtensionsCore.Handlers
                 // base "abc" with three reports gives "abc!3_Reports", which becomes docId "abc" and
                 // subFolder "3_Reports". A single report is copied to "abc!1_Reports" the same way,
                 // since the downloaded file itself is deleted below.
-                var tmp = resultFile.Split("!");
+                var nameParts = resultFile.Split("!");
 
-                var docId = string.Join("!", tmp[..^1]);
-                var subFolder = tmp[^1];
+                var docId = string.Join("!", nameParts[..^1]);
+                var subFolder = nameParts[^1];
 
                 var returnPath = $"{PdfSetting.BaseUrl}/pdf/download/{docId}/{subFolder}".Replace("//pdf", "/pdf");
 
@@ -205,8 +205,8 @@ namespace ExtensionsCore.Handlers
         private async Task<string> DoOneReport(ReportDownloadRequest request, string fileNameBase, CancellationToken cancellationToken)
         {
             var report = request.Reports[0];
-            var rep = (Path.GetFileNameWithoutExtension(report.Name) ?? "");
-            var destination = fileNameBase + "!" + rep + ".pdf";
+            var reportName = (Path.GetFileNameWithoutExtension(report.Name) ?? "");
+            var destination = fileNameBase + "!" + reportName + ".pdf";
             await Manager.GetReport(report, destination, cancellationToken);
 
             var resultFile = Path.GetFileNameWithoutExtension(destination);

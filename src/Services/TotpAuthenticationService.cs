@@ -86,8 +86,8 @@ namespace ExtensionsCore.Services
             // The last nibble picks the offset of four hash bytes; the top bit is masked so the
             // number stays non-negative, then it is reduced to _length digits. A code with leading
             // zeros comes back as a smaller int.
-            int num = hash[^1] & 0xF;
-            return ((((hash[num] & 0x7F) << 24) | ((hash[num + 1] & 0xFF) << 16) | ((hash[num + 2] & 0xFF) << 8) | (hash[num + 3] & 0xFF)) % (int)Math.Pow(10.0, _length));
+            int offset = hash[^1] & 0xF;
+            return ((((hash[offset] & 0x7F) << 24) | ((hash[offset + 1] & 0xFF) << 16) | ((hash[offset + 2] & 0xFF) << 8) | (hash[offset + 3] & 0xFF)) % (int)Math.Pow(10.0, _length));
         }
     }
 }
