@@ -125,9 +125,8 @@ namespace ExtensionsCore.Controllers
                 var texTemplateFile = _emptyTexDocument;
                 if (!System.IO.File.Exists(filename))
                 {
-                    var tFiles = Directory.GetFiles(FileSettingsFull.TemplateFolder);
-                    var exists = tFiles.FirstOrDefault(f=>f.ToUpper().Contains(template.ToUpper()));
-                    filename = exists;
+                    var templateFiles = Directory.GetFiles(FileSettingsFull.TemplateFolder);
+                    filename = templateFiles.FirstOrDefault(f=>f.ToUpper().Contains(template.ToUpper()));
                 }
                 if (System.IO.File.Exists(filename))
                 {

@@ -175,8 +175,8 @@ namespace ExtensionsCore.Handlers
 
             if (path == null || !File.Exists(path))
             {
-                var oldPath = Directory.EnumerateFiles(FileSettingsFull.TemplateFolder);
-                var subStringTemplateName = string.IsNullOrEmpty(templateName) ? null : oldPath.FirstOrDefault(f =>
+                var templateFiles = Directory.EnumerateFiles(FileSettingsFull.TemplateFolder);
+                var subStringTemplateName = string.IsNullOrEmpty(templateName) ? null : templateFiles.FirstOrDefault(f =>
                     f.ToUpper().Contains(templateName.ToUpper()));
 
                 if (subStringTemplateName != null)

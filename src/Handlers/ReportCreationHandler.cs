@@ -658,8 +658,8 @@ namespace ExtensionsCore.Handlers
             //if templage file not exist then try to find in folder another file that contains templateFileName
             if (!File.Exists(templateFile))
             {
-                IEnumerable<string> dirs = Directory.EnumerateFiles(FileSettingsFull.TemplateFolder);
-                var suitedTemplateFile = dirs.FirstOrDefault(f => f.ToUpper().Contains(templateName.ToUpper()));
+                IEnumerable<string> templateFiles = Directory.EnumerateFiles(FileSettingsFull.TemplateFolder);
+                var suitedTemplateFile = templateFiles.FirstOrDefault(f => f.ToUpper().Contains(templateName.ToUpper()));
                 if (suitedTemplateFile != null)
                 {
                     templateFile = suitedTemplateFile;
